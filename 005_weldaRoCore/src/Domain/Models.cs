@@ -14,7 +14,7 @@ public sealed record PlaybackBitstreamInfo(
     string NetworkBitrate = "Unknown",
     string AudioFormat = "Unknown")
 {
-    public string Summary => $"{Container}  |  Video {VideoCodec} Â· {Resolution} Â· {FrameRate} Â· {SourceBitrate}  |  Audio {AudioCodec} Â· {AudioFormat}  |  Network {NetworkBitrate}";
+    public string Summary => $"{Container}  |  Video {VideoCodec} · {Resolution} · {FrameRate} · {SourceBitrate}  |  Audio {AudioCodec} · {AudioFormat}  |  Network {NetworkBitrate}";
 }
 
 /// <summary>Runtime playback progress.</summary>
@@ -23,6 +23,20 @@ public sealed record PlaybackProgress(TimeSpan Position, TimeSpan Duration, Time
 public sealed record MediaPlayerChoice(MediaPlayerKind Kind, string Name, string Description);
 
 public sealed record ExternalPlayerModeChoice(ExternalPlayerMode Mode, string Name, string Description);
+
+public sealed record ApplicationLayoutChoice(ApplicationLayout Layout, string Name, string Description);
+
+public sealed record PosterGridChoice(PosterGridMode Mode, string Name, string Description);
+
+public sealed record CatalogBrowsingChoice(CatalogBrowsing Browsing, string Name, string Description);
+
+public sealed record MultiScreenModeChoice(MultiScreenMode Mode, string Name, string Description);
+
+public sealed record M3uSourceChoice(M3uSource Source, string Name, string Description);
+
+public sealed record EpgSourceChoice(EpgSource Source, string Name, string Description);
+
+public sealed record LiveStreamFormatChoice(LiveStreamFormat Format, string Name, string Description);
 
 public sealed record Programme(string ChannelId, string Title, DateTimeOffset Start, DateTimeOffset End, string? Description = null)
 {
