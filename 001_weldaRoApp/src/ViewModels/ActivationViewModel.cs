@@ -36,8 +36,8 @@ public sealed class ActivationViewModel : ObservableObject
     private string? _qrPayload;
     private string _status = "Checking license…";
     private string _activationKey = string.Empty;
-    private LicenseStatus _plan = LicenseStatus.None;
-    private PortalHealth _portal = PortalHealth.Unknown;
+    private LicenseStatus _plan = LicenseStatus.Unknown;
+    private PortalHealth _portal = PortalHealth.Checking;
     private DateTimeOffset? _expiresAt;
     private bool _isBlocked;
 
@@ -145,10 +145,10 @@ public sealed class ActivationViewModel : ObservableObject
     /// </summary>
     public string PlanLabel => IsBlocked ? "BLOCKED" : Plan switch
     {
-        LicenseStatus.Premium => "PREMIUM",
+        LicenseStatus.Paid => "PREMIUM",
         LicenseStatus.Trial => "TRIAL",
         LicenseStatus.Expired => "EXPIRED",
-        LicenseStatus.OfflineGraceActive => "OFFLINE",
+        LicenseStatus.OfflineGrace => "OFFLINE",
         _ => "NOT ACTIVATED"
     };
 
@@ -158,23 +158,23 @@ public sealed class ActivationViewModel : ObservableObject
     /// </summary>
     public string PlanDetail => Plan switch
     {
-        LicenseStatus.Premium => "Full access on this device",
+        LicenseStatus.Paid => "Full access on this device",
         LicenseStatus.Trial => _expiresAt is { } t
             ? $"Trial ends {t.ToLocalTime():d MMMM yyyy}"
             : "Trial access on this device",
         LicenseStatus.Expired => _expiresAt is { } e
             ? $"Expired on {e.ToLocalTime():d MMMM yyyy}. Enter a key or activate on the portal to continue."
             : "Enter a key or activate on the portal to continue",
-        LicenseStatus.OfflineGraceActive => "Running on the last known licence until the portal answers",
+        LicenseStatus.OfflineGrace => "Running on the last known licence until the portal answers",
         _ => "Scan the code or enter a key to activate this device"
     };
 
-    public bool IsActivated => Plan is LicenseStatus.Trial or LicenseStatus.Premium;
+    public bool IsActivated => Plan is LicenseStatus.Trial or LicenseStatus.Paid;
 
     public string PortalLabel => Portal switch
     {
         PortalHealth.Online => "Portal online",
-        PortalHealth.Unreachable => "Portal unreachable",
+        PortalHealth.Offline => "Portal unreachable",
         _ => "Checking portal…"
     };
 
@@ -266,7 +266,7 @@ public sealed class ActivationViewModel : ObservableObject
             _expiresAt = state.ExpiresAtUtc;
             IsBlocked = state.Blocked;
             // Any reported status is ignored unless the portal authenticated the device.
-            Plan = state.Authenticated ? state.Status : LicenseStatus.None;
+            Plan = state.Authenticated ? state.Status : LicenseStatus.Unknown;
             Raise(nameof(PlanDetail));
             // A completed check proves the portal answered, so health is set without waiting for
             // the next ping.
@@ -282,7 +282,7 @@ public sealed class ActivationViewModel : ObservableObject
             // Any failure, including a local identity error, is reported as the portal being
             // unreachable.
             Status = $"Could not refresh: {ex.Message}";
-            Portal = PortalHealth.Unreachable;
+            Portal = PortalHealth.Offline;
         }
     }
 

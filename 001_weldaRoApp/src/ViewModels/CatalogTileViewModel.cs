@@ -22,8 +22,8 @@ public sealed class CatalogTileViewModel : ObservableObject
     public CatalogTileViewModel(MediaItem item, bool canDownload)
     {
         _item = item;
-        // Items of unknown kind never offer downloading, whatever the caller allows.
-        CanDownload = canDownload && item.Kind != MediaKind.Unknown;
+        // Live channels never offer downloading, whatever the caller allows.
+        CanDownload = canDownload && item.Kind != MediaKind.Live;
     }
 
     public MediaItem Item => _item;

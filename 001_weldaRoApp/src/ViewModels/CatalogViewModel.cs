@@ -177,13 +177,13 @@ public sealed class CatalogViewModel : ObservableObject, IHasCategoryAccess
     public string Query { get => _query; set { if (Set(ref _query, value)) ApplyFilter(); } }
     public string Status { get => _status; private set => Set(ref _status, value); }
     public string PageSummary { get => _pageSummary; private set => Set(ref _pageSummary, value); }
-    public bool IsPaged => Browsing == CatalogBrowsing.Paged;
+    public bool IsPaged => Browsing == CatalogBrowsing.Pages;
     public CatalogBrowsing Browsing { get; }
     public bool CanPreviousPage => IsPaged && _pageIndex > 0;
     public bool CanNextPage => IsPaged && (_pageIndex + 1) * PageSize < _filteredItems.Count;
     public CatalogLayout Layout { get => _layout; private set { if (Set(ref _layout, value)) { Raise(nameof(IsNetflix)); Raise(nameof(IsGrid)); } } }
     public bool IsNetflix => Layout == CatalogLayout.Netflix;
-    public bool IsGrid => Layout == CatalogLayout.MovieGrid;
+    public bool IsGrid => Layout == CatalogLayout.Grid;
     public bool IsDetailsOpen { get => _isDetailsOpen; set => Set(ref _isDetailsOpen, value); }
 
     public SeriesSeason SelectedSeason
@@ -230,8 +230,8 @@ public sealed class CatalogViewModel : ObservableObject, IHasCategoryAccess
     public string SelectedSummary => TmdbMetadataResolver.IsMissing(SelectedItem?.Summary)
         ? "No description is available for this title." : SelectedItem.Summary;
     public string FavoriteLabel => SelectedItem?.IsFavorite is true ? "★ In favorites" : "☆ Add favorite";
-    public bool CanDownload => _downloadItem is not null && SelectedItem is not null && Kind != MediaKind.LiveTv;
-    public bool ShowDownload => _downloadItem is not null && Kind != MediaKind.LiveTv;
+    public bool CanDownload => _downloadItem is not null && SelectedItem is not null && Kind != MediaKind.Live;
+    public bool ShowDownload => _downloadItem is not null && Kind != MediaKind.Live;
     public ICommand PlayCommand { get; }
     public ICommand FavoriteCommand { get; }
     public ICommand OpenDetailsCommand { get; }
@@ -307,7 +307,7 @@ public sealed class CatalogViewModel : ObservableObject, IHasCategoryAccess
         var summary = $"{title}: {items.Count:N0} items in {stopwatch.ElapsedMilliseconds}ms "
                       + $"(settings {settingsMs}, items {itemsMs - settingsMs}, categories {categoriesMs - itemsMs}, "
                       + $"filter+build {stopwatch.ElapsedMilliseconds - categoriesMs})";
-        liveDebug?.Write(LiveDebugLevel.Summary, "CATALOG", "OPEN", summary + ".");
+        liveDebug?.Write(LiveDebugLevel.Info, "CATALOG", "OPEN", summary + ".");
         return viewModel;
     }
 
@@ -388,7 +388,7 @@ public sealed class CatalogViewModel : ObservableObject, IHasCategoryAccess
             // Setting the property runs the parental lock check and starts the fetch for this
             // single category; other categories are fetched only when selected.
             SelectedCategory = first; // loads only this category
-            _liveDebug?.Write(LiveDebugLevel.Summary, "CATALOG", "NETWORK_CATEGORIES", $"{Title}: loaded {categories.Count:N0} category names; fetching only the selected category.");
+            _liveDebug?.Write(LiveDebugLevel.Info, "CATALOG", "NETWORK_CATEGORIES", $"{Title}: loaded {categories.Count:N0} category names; fetching only the selected category.");
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
         catch (Exception exception)
@@ -442,7 +442,7 @@ public sealed class CatalogViewModel : ObservableObject, IHasCategoryAccess
             _networkLoading = false;
             ApplyFilter();
             Status = $"{items.Count:N0} items in {category.Name} · network fetch {stopwatch.ElapsedMilliseconds:N0} ms";
-            _liveDebug?.Write(LiveDebugLevel.Summary, "CATALOG", "NETWORK_CATEGORY", $"{Title}: {category.Name} returned {items.Count:N0} items in {stopwatch.ElapsedMilliseconds:N0} ms.");
+            _liveDebug?.Write(LiveDebugLevel.Info, "CATALOG", "NETWORK_CATEGORY", $"{Title}: {category.Name} returned {items.Count:N0} items in {stopwatch.ElapsedMilliseconds:N0} ms.");
         }
         catch (OperationCanceledException) { }
         catch (Exception exception)
@@ -530,7 +530,7 @@ public sealed class CatalogViewModel : ObservableObject, IHasCategoryAccess
     /// </summary>
     private void CategoryUnlocked(Category category) => SelectedCategory = Categories.FirstOrDefault(item => item.Id == category.Id) ?? category;
 
-    public static CatalogViewModel ForSearch(string query, IReadOnlyList<MediaItem> results, ProviderProfile provider, ICatalogRepository catalog, Func<MediaItem, Task> playItem, Func<bool> playbackAllowed, Action showActivation) => new($"Search results for “{query}”", MediaKind.Movie, provider, catalog, null, playItem, null, playbackAllowed, showActivation, results, CatalogLayout.MovieGrid, PosterGridMetrics.For(PosterGridMode.Comfortable), CatalogBrowsing.AllInViewport);
+    public static CatalogViewModel ForSearch(string query, IReadOnlyList<MediaItem> results, ProviderProfile provider, ICatalogRepository catalog, Func<MediaItem, Task> playItem, Func<bool> playbackAllowed, Action showActivation) => new($"Search results for “{query}”", MediaKind.Movie, provider, catalog, null, playItem, null, playbackAllowed, showActivation, results, CatalogLayout.Grid, PosterGridMetrics.For(PosterGridMode.Default), CatalogBrowsing.Continuous);
 
     public async Task OpenDetailsForAsync(MediaItem item)
     {
@@ -616,7 +616,7 @@ public sealed class CatalogViewModel : ObservableObject, IHasCategoryAccess
     {
         // The layout changes on screen at once; saving it only updates the movie or series setting
         // matching this catalogue's kind.
-        Layout = Layout == CatalogLayout.Netflix ? CatalogLayout.MovieGrid : CatalogLayout.Netflix;
+        Layout = Layout == CatalogLayout.Netflix ? CatalogLayout.Grid : CatalogLayout.Netflix;
         if (_settings is not null)
         {
             var settings = await _settings.LoadAsync();

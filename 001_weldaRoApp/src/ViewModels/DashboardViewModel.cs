@@ -36,7 +36,7 @@ public sealed class DashboardViewModel : ObservableObject
 
     public DashboardViewModel(ThemeService themes, ICommand navigateCommand,
         CatalogReloadService? reload = null, Func<ProviderProfile?>? activeProvider = null, Func<Task>? reloaded = null,
-        ApplicationLayout applicationLayout = ApplicationLayout.ClassicWeldaRo,
+        ApplicationLayout applicationLayout = ApplicationLayout.WeldaRo,
         ICatalogRepository? catalog = null, ProviderProfile? provider = null, AppSettings? settings = null,
         Func<MediaItem, Task>? playItem = null, Func<MediaItem, Task>? openItem = null,
         TmdbMetadataResolver? tmdb = null)
@@ -87,9 +87,9 @@ public sealed class DashboardViewModel : ObservableObject
     public ICommand OpenCinemaItemCommand { get; }
     public ICommand PlayHeroCommand { get; }
     public ApplicationLayout ApplicationLayout { get; }
-    public bool IsCinemaLayout => ApplicationLayout == ApplicationLayout.CinemaHome;
-    public bool IsNovaLayout => ApplicationLayout == ApplicationLayout.NovaHome;
-    public bool IsNebulaLayout => ApplicationLayout == ApplicationLayout.NebulaHome;
+    public bool IsCinemaLayout => ApplicationLayout == ApplicationLayout.Cinema;
+    public bool IsNovaLayout => ApplicationLayout == ApplicationLayout.Nova;
+    public bool IsNebulaLayout => ApplicationLayout == ApplicationLayout.Nebula;
     public bool UsesDiscoveryHome => IsCinemaLayout || IsNebulaLayout;
     public bool IsWeldaRoLayout => !IsCinemaLayout;
     public bool IsClassicHome => !IsCinemaLayout && !IsNovaLayout && !IsNebulaLayout;
@@ -153,8 +153,8 @@ public sealed class DashboardViewModel : ObservableObject
     /// Reload is offered only with a reload service, an active provider and a non-local M3U source,
     /// since a local file has nothing to fetch again.
     /// </summary>
-    public bool ShowReload => _reload is not null && _activeProvider?.Invoke() is not null &&
-        _settings.M3uSource != M3uSource.LocalFile;
+    public bool ShowReload => _reload is not null && _activeProvider?.Invoke() is { } provider &&
+        !(provider.Kind == ProviderKind.M3U && provider.Endpoint.IsFile);
     public bool CanReload => _reload is not null && !_reload.IsReloading;
     public bool IsReloading => _reload?.IsReloading ?? false;
     public string ReloadLabel => IsReloading ? "Reloading…" : "⟳ Reload";

@@ -174,18 +174,18 @@ public sealed class LiveTvViewModel : ObservableObject,IHasCategoryAccess
  }
  private async Task LoadAsync()
  {
-  var categories=await _catalog.GetCategoriesAsync(_provider.Id,MediaKind.LiveTv);
+  var categories=await _catalog.GetCategoriesAsync(_provider.Id,MediaKind.Live);
   var settings=await _settingsStore.LoadAsync();
   IsCinemaLayout=settings.ApplicationLayout==ApplicationLayout.Cinema;
   var restrictedCategoryIds=settings.ParentalControlEnabled&&settings.HideAdultCategories
    ? categories.Where(category=>Core.Security.ParentalControl.IsRestrictedCategory(category.Name)).Select(category=>category.Id).ToHashSet(StringComparer.Ordinal)
    : new HashSet<string>();
   var hiddenCategoryIds=categories.Where(category=>category.IsHidden).Select(category=>category.Id).ToHashSet(StringComparer.Ordinal);
-  Categories.Add(new Category("__all","All channels",MediaKind.LiveTv,false,false,0));
-  Categories.Add(new Category("__favorites","Favorites",MediaKind.LiveTv,false,false,0));
-  Categories.Add(new Category("__recent","Recently viewed",MediaKind.LiveTv,false,false,0));
+  Categories.Add(new Category("__all","All channels",MediaKind.Live,false,false,0));
+  Categories.Add(new Category("__favorites","Favorites",MediaKind.Live,false,false,0));
+  Categories.Add(new Category("__recent","Recently viewed",MediaKind.Live,false,false,0));
   foreach(var category in categories.Where(category=>!category.IsHidden&&!restrictedCategoryIds.Contains(category.Id)))Categories.Add(category);
-  var loadedItems=await _catalog.GetItemsAsync(_provider.Id,MediaKind.LiveTv);
+  var loadedItems=await _catalog.GetItemsAsync(_provider.Id,MediaKind.Live);
   _allChannels=loadedItems;
   // Channels of hidden or parentally restricted categories are dropped here so the built-in lists
   // cannot show them.
@@ -197,9 +197,9 @@ public sealed class LiveTvViewModel : ObservableObject,IHasCategoryAccess
  {
   var settings=await _settingsStore.LoadAsync();
   IsCinemaLayout=settings.ApplicationLayout==ApplicationLayout.Cinema;
-  Categories.Add(new Category("__all","Loaded this session",MediaKind.LiveTv,false,false,0));
-  Categories.Add(new Category("__favorites","Favorites",MediaKind.LiveTv,false,false,0));
-  Categories.Add(new Category("__recent","Recently viewed",MediaKind.LiveTv,false,false,0));
+  Categories.Add(new Category("__all","Loaded this session",MediaKind.Live,false,false,0));
+  Categories.Add(new Category("__favorites","Favorites",MediaKind.Live,false,false,0));
+  Categories.Add(new Category("__recent","Recently viewed",MediaKind.Live,false,false,0));
   PlayerStatus="Loading genres…";
   try
   {

@@ -64,7 +64,7 @@ public sealed class MainViewModel : ObservableObject
     private string _licenseLabel = "License unknown";
     private string _searchText = string.Empty;
     private AppSettings _settings = new AppSettings(
-        "Nebula", ApplicationLayout.Nebula, default, default, default, default, M3uSource.Online, default, default,
+        "Nebula", ApplicationLayout.Nebula, default, default, default, default, M3uSource.Memory, default, default,
         true, 1500, 750, 300, false,
         ReloadDays.Monday | ReloadDays.Tuesday | ReloadDays.Wednesday | ReloadDays.Thursday | ReloadDays.Friday | ReloadDays.Saturday | ReloadDays.Sunday,
         4, 0, null, 3, true, false, true, default, null, true, 0.8, true, 100, 100, "White", false, null, null,
@@ -169,7 +169,7 @@ public sealed class MainViewModel : ObservableObject
         // playlist's MAC address is not bound to an account; the notice gives
         // the user the one thing they need to fix: the MAC address, confirmed
         // with their provider.
-        if (_clientFactory.Get(ProviderKind.StalkerPortal) is StalkerPortalClient stalkerForNotices)
+        if (_clientFactory.Get(ProviderKind.Stalker) is StalkerPortalClient stalkerForNotices)
         {
             stalkerForNotices.UnboundProfileDetected += (_, host) =>
                 Application.Current?.Dispatcher.BeginInvoke(() => ShowNotice(
@@ -277,7 +277,7 @@ public sealed class MainViewModel : ObservableObject
         if (settings.LiveDebugEnabled) _liveDebugWindow.Show();
         _activeProvider = await _providers.GetActiveAsync();
         // The live cache is only active for Network sources and is bound to the active provider.
-        _liveCache.Configure(settings.M3uSource == M3uSource.Network, _activeProvider?.Id);
+        _liveCache.Configure(settings.M3uSource == M3uSource.LiveCache, _activeProvider?.Id);
         ActiveProviderName = _activeProvider?.Name ?? "No provider";
         // The licence check runs in the background; navigation proceeds with the default state
         // until it arrives.
@@ -318,7 +318,7 @@ public sealed class MainViewModel : ObservableObject
         // A fresh opening must be able to report an unbound-MAC
         // fallback again: the session the user left may have carried on
         // silently under a wrong MAC, and that is exactly the case to flag.
-        if (_clientFactory.Get(ProviderKind.StalkerPortal) is StalkerPortalClient stalkerForOpen)
+        if (_clientFactory.Get(ProviderKind.Stalker) is StalkerPortalClient stalkerForOpen)
             stalkerForOpen.ResetUnboundNotices();
         _activeProvider = provider;
         ActiveProviderName = provider.Name;
@@ -326,15 +326,15 @@ public sealed class MainViewModel : ObservableObject
         _settings = await _settingsStore.LoadAsync();
         ApplySettings(_settings);
         ShowDashboard();
-        if (_settings.M3uSource is M3uSource.Url or M3uSource.Network)
+        if (_settings.M3uSource is M3uSource.Database or M3uSource.LiveCache)
         {
             // Discovery layouts wait for the catalogue so the home rails have content; other
             // layouts load it in the background.
             await EnsureCatalogAsync(background: !UsesDiscoveryHome);
             if (UsesDiscoveryHome && CurrentPage is DashboardViewModel cinema) await cinema.ReloadCinemaAsync();
-            if (_settings.M3uSource == M3uSource.Network) StartLiveCachePreload(provider);
+            if (_settings.M3uSource == M3uSource.LiveCache) StartLiveCachePreload(provider);
         }
-        else if (provider.Kind == ProviderKind.StalkerPortal)
+        else if (provider.Kind == ProviderKind.Stalker)
         {
             // Online Stalker playlists have no cache to load, so the portal session is warmed
             // instead.
@@ -353,7 +353,7 @@ public sealed class MainViewModel : ObservableObject
     /// </summary>
     private void StartStalkerWarmup(ProviderProfile provider)
     {
-        if (_clientFactory.Get(ProviderKind.StalkerPortal) is not StalkerPortalClient stalker) return;
+        if (_clientFactory.Get(ProviderKind.Stalker) is not StalkerPortalClient stalker) return;
         // A warm-up for a previous playlist is cancelled before the new one starts.
         _preloadCancellation?.Cancel();
         _preloadCancellation?.Dispose();
@@ -365,14 +365,14 @@ public sealed class MainViewModel : ObservableObject
             var timer = Stopwatch.StartNew();
             try
             {
-                _liveDebug.Write(LiveDebugLevel.Information, "STALKER", "WARMUP",
+                _liveDebug.Write(LiveDebugLevel.Info, "STALKER", "WARMUP",
                     $"Portal connection started at playlist open for {provider.Name}: handshake → profile → genres → channel table.");
                 var credentials = await _providers.GetCredentialsAsync(provider.Id, cancellationToken);
                 // Without stored credentials there is nothing to warm, and Live TV connects on
                 // entry.
                 if (credentials is null) return;
                 await stalker.WarmUpAsync(provider, credentials, cancellationToken);
-                _liveDebug.Write(LiveDebugLevel.Information, "STALKER", "WARMUP",
+                _liveDebug.Write(LiveDebugLevel.Info, "STALKER", "WARMUP",
                     $"Portal session, genres and channel table warm for {provider.Name} in {timer.Elapsed.TotalSeconds:N0}s; Live TV opens from memory.");
             }
             catch (OperationCanceledException)
@@ -469,7 +469,7 @@ public sealed class MainViewModel : ObservableObject
 
     private static string SectionName(MediaKind kind) => kind switch
     {
-        MediaKind.LiveTv => "Live TV",
+        MediaKind.Live => "Live TV",
         MediaKind.Movie => "Movies",
         MediaKind.Series => "Series",
         _ => "catalog"
@@ -529,7 +529,7 @@ public sealed class MainViewModel : ObservableObject
         if (wasPlaying) await _player.StopAsync();
         _epg.Clear();
         StreamHeaderRegistry.Clear();
-        _liveDebug.Write(LiveDebugLevel.Information, "PLAYLIST", "DISCONNECT",
+        _liveDebug.Write(LiveDebugLevel.Info, "PLAYLIST", "DISCONNECT",
             $"Disconnected {_activeProvider.Name}: {pagesClosed} parked page(s) closed, " +
             $"player {(wasPlaying ? "stopped" : "was idle")}, guide and stream headers cleared.");
     }
@@ -553,7 +553,7 @@ public sealed class MainViewModel : ObservableObject
     {
         var settings = await _settingsStore.LoadAsync();
         var client = _clientFactory.Get(provider.Kind);
-        if (settings.M3uSource == M3uSource.Online && client is IOnDemandCatalogClient onDemand)
+        if (settings.M3uSource == M3uSource.Memory && client is IOnDemandCatalogClient onDemand)
         {
             return new LiveTvViewModel(provider, _catalog, _settingsStore, _player,
                 channel => _playbackResolver.ResolveAsync(provider, channel),
@@ -562,11 +562,11 @@ public sealed class MainViewModel : ObservableObject
                 async cancellationToken => await onDemand.LoadCategoriesAsync(provider,
                     await _providers.GetCredentialsAsync(provider.Id, cancellationToken) ??
                     throw new InvalidOperationException("Provider credentials are unavailable."),
-                    MediaKind.LiveTv, cancellationToken),
+                    MediaKind.Live, cancellationToken),
                 async (genreId, cancellationToken) => await onDemand.LoadCategoryItemsAsync(provider,
                     await _providers.GetCredentialsAsync(provider.Id, cancellationToken) ??
                     throw new InvalidOperationException("Provider credentials are unavailable."),
-                    MediaKind.LiveTv, genreId, cancellationToken));
+                    MediaKind.Live, genreId, cancellationToken));
         }
         return new LiveTvViewModel(provider, _catalog, _settingsStore, _player,
             channel => _playbackResolver.ResolveAsync(provider, channel),
@@ -578,7 +578,7 @@ public sealed class MainViewModel : ObservableObject
     {
         var settings = await _settingsStore.LoadAsync();
         var client = _clientFactory.Get(provider.Kind);
-        if (settings.M3uSource == M3uSource.Online && client is IOnDemandCatalogClient onDemand)
+        if (settings.M3uSource == M3uSource.Memory && client is IOnDemandCatalogClient onDemand)
         {
             return await CatalogViewModel.CreateNetworkAsync(title, kind, provider, _catalog, _settingsStore,
                 PlayCatalogItemAsync, LoadSeriesDetailsAsync, PlaybackAllowed, ShowActivation,
@@ -591,7 +591,7 @@ public sealed class MainViewModel : ObservableObject
                     throw new InvalidOperationException("Provider credentials are unavailable."),
                     kind, categoryId, cancellationToken), DownloadItemAsync, _downloads, EnrichAsync, _liveDebug);
         }
-        if (settings.M3uSource == M3uSource.Online)
+        if (settings.M3uSource == M3uSource.Memory)
         {
             await FetchNetworkSectionAsync(kind);
         }
@@ -640,7 +640,7 @@ public sealed class MainViewModel : ObservableObject
             await DeactivateCurrentPlaybackAsync();
         // Section pages are long-lived: in Online and Network mode a section page is a persistent
         // residence (stopped by deactivation, recreated only when gone).
-        var persistentMode = _settings.M3uSource is M3uSource.Online or M3uSource.Network;
+        var persistentMode = _settings.M3uSource is M3uSource.Memory or M3uSource.LiveCache;
         // A parked section page is shown again instead of rebuilt and told it was loaded, so it
         // can resume its own work.
         if (persistentMode && parameter is "Live TV" or "Movies" or "Series" or "Settings" &&
@@ -652,14 +652,14 @@ public sealed class MainViewModel : ObservableObject
         if (parameter is "Live TV" or "Movies" or "Series" && _activeProvider is not null)
         {
             var settings = await _settingsStore.LoadAsync();
-            if (settings.M3uSource is M3uSource.Url or M3uSource.Network)
+            if (settings.M3uSource is M3uSource.Database or M3uSource.LiveCache)
             {
-                var kind = parameter as string == "Live TV" ? MediaKind.LiveTv :
+                var kind = parameter as string == "Live TV" ? MediaKind.Live :
                     parameter as string == "Series" ? MediaKind.Series : MediaKind.Movie;
                 var status = await _catalog.GetCacheStatusAsync(_activeProvider.Id);
                 var hasSection = kind switch
                 {
-                    MediaKind.LiveTv => status.LiveChannels > 0,
+                    MediaKind.Live => status.LiveChannels > 0,
                     MediaKind.Movie => status.Movies > 0,
                     MediaKind.Series => status.Series > 0,
                     _ => false
@@ -667,7 +667,7 @@ public sealed class MainViewModel : ObservableObject
                 // In Network mode Movies and Series always take the loading page, even with cached
                 // items; && binds tighter than ||, so the Network test applies only to the VOD
                 // sections.
-                if (!hasSection || settings.M3uSource == M3uSource.Network && parameter is "Movies" or "Series")
+                if (!hasSection || settings.M3uSource == M3uSource.LiveCache && parameter is "Movies" or "Series")
                 {
                     var loadingPage = new SectionLoadingViewModel(parameter.ToString()!);
                     NavigateSection(loadingPage);
@@ -692,12 +692,12 @@ public sealed class MainViewModel : ObservableObject
             if (!replaceLoadingPage)
             {
                 var settings = await _settingsStore.LoadAsync();
-                if (settings.M3uSource == M3uSource.Online)
+                if (settings.M3uSource == M3uSource.Memory)
                 {
                     // Capable engines fetch the selected category on demand,
                     // so Live TV entry never waits for the whole channel list.
                     if (_clientFactory.Get(_activeProvider.Kind) is not IOnDemandCatalogClient)
-                        await FetchNetworkSectionAsync(MediaKind.LiveTv);
+                        await FetchNetworkSectionAsync(MediaKind.Live);
                 }
                 else
                 {
@@ -705,7 +705,7 @@ public sealed class MainViewModel : ObservableObject
                     // When the source is not Network, the first clause is always true, so the
                     // whole test reduces to an empty Live TV cache; in Network mode it is also
                     // only the empty-cache case that blocks entry.
-                    if ((settings.M3uSource != M3uSource.Network || liveStatus.LiveChannels == 0) && liveStatus.LiveChannels == 0)
+                    if ((settings.M3uSource != M3uSource.LiveCache || liveStatus.LiveChannels == 0) && liveStatus.LiveChannels == 0)
                     {
                         await EnsureCatalogAsync(background: false);
                     }
@@ -801,7 +801,7 @@ public sealed class MainViewModel : ObservableObject
     private async Task<string> DownloadItemAsync(MediaItem item)
     {
         if (_activeProvider is null) return "No provider is active.";
-        if (item.Kind == MediaKind.LiveTv) return "Live channels cannot be downloaded.";
+        if (item.Kind == MediaKind.Live) return "Live channels cannot be downloaded.";
         var source = await _playbackResolver.ResolveAsync(_activeProvider, item);
         // Live channels and unresolved items are refused with a message rather than an exception,
         // because the result is shown as text in the details panel.
@@ -817,8 +817,8 @@ public sealed class MainViewModel : ObservableObject
     /// <summary>Live channels after hidden, user-locked and restricted-category filtering.</summary>
     private async Task<IReadOnlyList<MediaItem>> VisibleLiveChannelsAsync(ProviderProfile provider, AppSettings settings)
     {
-        var channels = await _catalog.GetItemsAsync(provider.Id, MediaKind.LiveTv);
-        var categories = await _catalog.GetCategoriesAsync(provider.Id, MediaKind.LiveTv);
+        var channels = await _catalog.GetItemsAsync(provider.Id, MediaKind.Live);
+        var categories = await _catalog.GetCategoriesAsync(provider.Id, MediaKind.Live);
         var restricted = RestrictedLiveCategoryIds(categories, settings);
         // With no restricted categories the catalogue list is returned unchanged, without copying.
         return restricted.Count == 0 ? channels : channels.Where(channel => !restricted.Contains(channel.CategoryId)).ToArray();
@@ -827,7 +827,7 @@ public sealed class MainViewModel : ObservableObject
     /// <summary>Live categories after hidden, user-locked and restricted ones are dropped.</summary>
     private async Task<IReadOnlyList<Category>> VisibleLiveCategoriesAsync(ProviderProfile provider, AppSettings settings)
     {
-        var categories = await _catalog.GetCategoriesAsync(provider.Id, MediaKind.LiveTv);
+        var categories = await _catalog.GetCategoriesAsync(provider.Id, MediaKind.Live);
         var restricted = RestrictedLiveCategoryIds(categories, settings);
         return categories.Where(category => !restricted.Contains(category.Id)).ToArray();
     }
@@ -846,7 +846,7 @@ public sealed class MainViewModel : ObservableObject
         await DeactivateCurrentPlaybackAsync();
         var settings = await _settingsStore.LoadAsync();
         var all = new List<MediaItem>();
-        foreach (var kind in new[] { MediaKind.LiveTv, MediaKind.Movie, MediaKind.Series })
+        foreach (var kind in new[] { MediaKind.Live, MediaKind.Movie, MediaKind.Series })
         {
             var items = await _catalog.GetItemsAsync(_activeProvider.Id, kind);
             var categories = await _catalog.GetCategoriesAsync(_activeProvider.Id, kind);
@@ -968,7 +968,7 @@ public sealed class MainViewModel : ObservableObject
 
     private void ShowDashboard(bool remember = true)
     {
-        if (_settings.M3uSource == M3uSource.Network && _persistentPages.TryGetValue(PersistentPageKey("Dashboard"), out var persistent)) { NavigateSection(persistent); return; }
+        if (_settings.M3uSource == M3uSource.LiveCache && _persistentPages.TryGetValue(PersistentPageKey("Dashboard"), out var persistent)) { NavigateSection(persistent); return; }
         var page = new DashboardViewModel(_themeService, NavigateCommand, _reload, () => _activeProvider, CatalogReloadedAsync, _applicationLayout, _catalog, _activeProvider, _settings, PlayCinemaItemAsync, OpenCinemaItemAsync, _tmdb);
         RememberPersistentPage("Dashboard", page);
         NavigateSection(page);
@@ -986,7 +986,7 @@ public sealed class MainViewModel : ObservableObject
             var settings = await _settingsStore.LoadAsync();
             // Only cached sources (Url and Network) have a catalogue to reload; Online mode
             // fetches on demand.
-            if (!settings.AutoReloadEnabled || settings.M3uSource is not (M3uSource.Url or M3uSource.Network)) return;
+            if (!settings.AutoReloadEnabled || settings.M3uSource is not (M3uSource.Database or M3uSource.LiveCache)) return;
             var now = DateTime.Now;
             // The date is written in invariant yyyy-MM-dd form, for example 2024-03-05 style, so
             // the once-per-day comparison does not depend on the user's culture.
@@ -1013,10 +1013,10 @@ public sealed class MainViewModel : ObservableObject
             // Mark today as handled before the run so a failing reload
             // does not retry every minute.
             await _settingsStore.SaveAsync((await _settingsStore.LoadAsync()) with { LastAutoReloadDate = day });
-            _liveDebug.Write(LiveDebugLevel.Information, "CACHE", "AUTO_RELOAD",
+            _liveDebug.Write(LiveDebugLevel.Info, "CACHE", "AUTO_RELOAD",
                 $"Scheduled reload started for {provider.Name} ({now:HH\\:mm}, {now.DayOfWeek}).");
             var result = await _reload.ReloadAsync(provider);
-            _liveDebug.Write(result.IsSuccess ? LiveDebugLevel.Information : LiveDebugLevel.Warning,
+            _liveDebug.Write(result.IsSuccess ? LiveDebugLevel.Info : LiveDebugLevel.Warning,
                 "CACHE", "AUTO_RELOAD", $"Scheduled reload for {provider.Name}: {result.Message}");
             if (result.IsSuccess) await CatalogReloadedAsync();
         }
@@ -1035,7 +1035,7 @@ public sealed class MainViewModel : ObservableObject
         await DropPersistentContentPagesAsync();
         RaiseNavigationState();
         if (CurrentPage is DashboardViewModel cinema && cinema.UsesDiscoveryHome) await cinema.ReloadCinemaAsync();
-        if (_activeProvider is not null && _settings.M3uSource == M3uSource.Network) StartLiveCachePreload(_activeProvider);
+        if (_activeProvider is not null && _settings.M3uSource == M3uSource.LiveCache) StartLiveCachePreload(_activeProvider);
     }
 
     private async Task ProviderConfiguredAsync(ProviderProfile provider)
@@ -1127,7 +1127,7 @@ public sealed class MainViewModel : ObservableObject
         // Only the Cinema layout waits for the catalogue and reloads the dashboard rails here;
         // because && binds tighter than ||, a Network source passes the test without the layout
         // and provider checks.
-        if (_applicationLayout == ApplicationLayout.Cinema && _activeProvider is not null && _settings.M3uSource is M3uSource.Url or M3uSource.Network)
+        if (_applicationLayout == ApplicationLayout.Cinema && _activeProvider is not null && _settings.M3uSource is M3uSource.Database or M3uSource.LiveCache)
         {
             await EnsureCatalogAsync(background: false);
             if (CurrentPage is DashboardViewModel cinema) await cinema.ReloadCinemaAsync();
@@ -1165,7 +1165,7 @@ public sealed class MainViewModel : ObservableObject
     {
         var previous = _settings;
         _settings = settings;
-        _liveCache.Configure(settings.M3uSource == M3uSource.Network, _activeProvider?.Id);
+        _liveCache.Configure(settings.M3uSource == M3uSource.LiveCache, _activeProvider?.Id);
         // A source or layout change must not leave the persistent Live TV
         // and VOD pages available through the Back stack as they were.
         var scopeChanged =
@@ -1181,7 +1181,7 @@ public sealed class MainViewModel : ObservableObject
         }
         // Switching to Network mode needs its cache warmed even though the
         // preload normally runs after playlist entry.
-        if (settings.M3uSource == M3uSource.Network && _activeProvider is not null &&
+        if (settings.M3uSource == M3uSource.LiveCache && _activeProvider is not null &&
             CurrentPage is not PlaylistLandingViewModel)
             StartLiveCachePreload(_activeProvider);
         // The rest runs only when the layout itself changed, so saving other settings does not
@@ -1198,7 +1198,7 @@ public sealed class MainViewModel : ObservableObject
             ShowDashboard(remember: false);
             // Because && binds tighter than ||, a Network source refreshes the home even when the
             // layout has no discovery home.
-            if (UsesDiscoveryHome && _settings.M3uSource is M3uSource.Url or M3uSource.Network) _ = RefreshCinemaHomeAsync();
+            if (UsesDiscoveryHome && _settings.M3uSource is M3uSource.Database or M3uSource.LiveCache) _ = RefreshCinemaHomeAsync();
         }
     }
 
@@ -1212,7 +1212,7 @@ public sealed class MainViewModel : ObservableObject
     private async Task PlayCinemaItemAsync(MediaItem item)
     {
         if (_activeProvider is null) return;
-        if (item.Kind == MediaKind.LiveTv)
+        if (item.Kind == MediaKind.Live)
         {
             var channels = await VisibleLiveChannelsAsync(_activeProvider, _settings);
             await PlayLiveChannelAsync(item, channels);
@@ -1224,7 +1224,7 @@ public sealed class MainViewModel : ObservableObject
     {
         if (_activeProvider is null) return;
         // Live items open straight into playback rather than into a details page.
-        if (item.Kind == MediaKind.LiveTv) { await PlayCinemaItemAsync(item); return; }
+        if (item.Kind == MediaKind.Live) { await PlayCinemaItemAsync(item); return; }
         var title = item.Kind == MediaKind.Series ? "Series" : "Movies";
         var kind = item.Kind == MediaKind.Series ? MediaKind.Series : MediaKind.Movie;
         var page = await CreateCatalogPageAsync(title, kind, _activeProvider);
@@ -1249,8 +1249,8 @@ public sealed class MainViewModel : ObservableObject
     {
         // Network mode parks every section including the dashboard; Online mode parks only the
         // content sections and Settings; Url and other modes park nothing.
-        if (_settings.M3uSource == M3uSource.Network ||
-            (_settings.M3uSource == M3uSource.Online && section is "Live TV" or "Movies" or "Series" or "Settings"))
+        if (_settings.M3uSource == M3uSource.LiveCache ||
+            (_settings.M3uSource == M3uSource.Memory && section is "Live TV" or "Movies" or "Series" or "Settings"))
             _persistentPages[PersistentPageKey(section)] = page;
     }
 
@@ -1323,7 +1323,7 @@ public sealed class MainViewModel : ObservableObject
 
     private void LogPageSwitch(string section, Stopwatch timer, string source)
     {
-        _liveDebug.Write(LiveDebugLevel.Information, "PERFORMANCE", "PAGE_SWITCH", $"{section} page switch: {timer.ElapsedMilliseconds}ms ({source}).", null, null, null, timer.Elapsed);
+        _liveDebug.Write(LiveDebugLevel.Info, "PERFORMANCE", "PAGE_SWITCH", $"{section} page switch: {timer.ElapsedMilliseconds}ms ({source}).", null, null, null, timer.Elapsed);
     }
 
     private void RaiseCinemaShellState()

@@ -66,7 +66,7 @@ public sealed class MultiScreenPaneViewModel : ObservableObject, IAsyncDisposabl
             await _engine.SetAspectModeAsync(settings.AspectMode);
             // The stream always opens silently. The volume set by SetAudioActive decides whether
             // this pane is heard.
-            await _engine.PlayAsync(source.Uri, startSilent: true);
+            await _engine.PlayAsync(source.Uri, isLive: true);
         }
         catch (Exception exception)
         {
@@ -169,9 +169,9 @@ public sealed class MultiScreenViewModel : ObservableObject, IAsyncDisposable
         }
         // The "__" ids mark virtual shelves that are filtered in ApplyPickerFilter, not matched by
         // CategoryId. "__all" must stay first because the picker defaults to Categories[0].
-        Categories.Add(new Category("__all", "All channels", MediaKind.LiveTv, false, false, 0));
-        Categories.Add(new Category("__favorites", "Favorites", MediaKind.LiveTv, false, false, 0));
-        Categories.Add(new Category("__recent", "Recently viewed", MediaKind.LiveTv, false, false, 0));
+        Categories.Add(new Category("__all", "All channels", MediaKind.Live, false, false, 0));
+        Categories.Add(new Category("__favorites", "Favorites", MediaKind.Live, false, false, 0));
+        Categories.Add(new Category("__recent", "Recently viewed", MediaKind.Live, false, false, 0));
         foreach (var category in categories)
         {
             Categories.Add(category);

@@ -141,7 +141,7 @@ public sealed class PlaybackViewModel : ObservableObject
     }
 
     public string Title => Item.Name;
-    public bool IsLive => Item.Kind == MediaKind.Channel;
+    public bool IsLive => Item.Kind == MediaKind.Live;
     public bool IsOnDemand => !IsLive;
     public object? PlayerView { get; }
 
@@ -283,7 +283,7 @@ public sealed class PlaybackViewModel : ObservableObject
             Status = "Opening - " + source.Description;
             // The channel kind picks live mode and a shorter 8 second start wait, against 12
             // seconds for on-demand titles.
-            var starting = Item.Kind == MediaKind.Channel;
+            var starting = Item.Kind == MediaKind.Live;
             _resumeApplied = false;
             _reconnectAttempt = 0;
             var playing = await StartAndWaitAsync(source.Uri, starting,
@@ -619,7 +619,7 @@ public sealed class PlaybackViewModel : ObservableObject
             IReadOnlyList<PlayerTrackOption> subtitles = Array.Empty<PlayerTrackOption>();
             // The engine publishes its tracks asynchronously, so an early read can
             // come back empty. Poll until the audio list is filled in.
-            var attempts = _settings.MediaPlayer == MediaPlayerKind.Vlc ? 1 : 8;
+            var attempts = _settings.MediaPlayer == MediaPlayerKind.External ? 1 : 8;
             for (var attempt = 0; attempt < attempts; attempt++)
             {
                 var audioSnapshot = await _player.GetAudioTracksAsync();
@@ -636,7 +636,7 @@ public sealed class PlaybackViewModel : ObservableObject
                 }
                 // Other engines stop only once audio tracks exist and at least three reads have
                 // been made, giving subtitles time to appear too.
-                if (_settings.MediaPlayer == MediaPlayerKind.Vlc || audio.Count > 0 && attempt >= 2)
+                if (_settings.MediaPlayer == MediaPlayerKind.External || audio.Count > 0 && attempt >= 2)
                 {
                     break;
                 }
@@ -705,7 +705,7 @@ public sealed class PlaybackViewModel : ObservableObject
             BufferedColumn = new GridLength(unbufferedLength, GridUnitType.Star);
             UnbufferedColumn = new GridLength(Math.Max(0, 1 - Progress - unbufferedLength), GridUnitType.Star);
             // This catches on-demand streams whose track list stayed empty after the initial load.
-            if (IsOnDemand && _settings.MediaPlayer != MediaPlayerKind.Vlc
+            if (IsOnDemand && _settings.MediaPlayer != MediaPlayerKind.External
                 && _player.IsPlaying && AudioTracks.Count == 0 && !_loadingTracks)
             {
                 _ = LoadTracksAsync();

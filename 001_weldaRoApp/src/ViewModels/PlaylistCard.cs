@@ -44,7 +44,7 @@ public sealed class PlaylistCard : ObservableObject
     /// host column.
     /// </summary>
     public string ChooserLabel
-        => Kind == ProviderKind.M3u && Endpoint.IsFile
+        => Kind == ProviderKind.M3U && Endpoint.IsFile
             ? $"{Name}  |  LOCAL  |  M3U FILE"
             : $"{Name}  |  {Endpoint.Host}  |  {KindLabel}";
     public bool IsActive => _profile.IsActive;

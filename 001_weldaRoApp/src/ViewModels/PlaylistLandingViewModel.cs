@@ -195,7 +195,7 @@ public sealed class PlaylistLandingViewModel : ObservableObject
         }
     }
 
-    private PortalHealth _portal = PortalHealth.Unknown;
+    private PortalHealth _portal = PortalHealth.Checking;
     private DateTimeOffset? _portalCheckedAt;
 
     /// <summary>Health of the live portal connection.</summary>
@@ -216,7 +216,7 @@ public sealed class PlaylistLandingViewModel : ObservableObject
     public string PortalLabel => Portal switch
     {
         PortalHealth.Online => "Online",
-        PortalHealth.Unreachable => "Unreachable",
+        PortalHealth.Offline => "Unreachable",
         _ => "Checking…",
     };
 
@@ -391,7 +391,7 @@ public sealed class PlaylistLandingViewModel : ObservableObject
         LicenseStatus.Paid => "PAID",
         LicenseStatus.Trial => "TRIAL",
         LicenseStatus.Expired => "EXPIRED",
-        LicenseStatus.Offline => "OFFLINE",
+        LicenseStatus.OfflineGrace => "OFFLINE",
         _ => "NOT ACTIVATED",
     };
 
@@ -752,7 +752,7 @@ public sealed class PlaylistLandingViewModel : ObservableObject
     private void DeleteImportedCopy(ProviderProfile profile)
     {
         // Only M3U providers that point at a local file can have an imported copy.
-        if (profile.Kind != ProviderKind.M3uFile || !profile.Endpoint.IsFile)
+        if (profile.Kind != ProviderKind.M3U || !profile.Endpoint.IsFile)
         {
             return;
         }
@@ -922,7 +922,7 @@ public sealed class PlaylistLandingViewModel : ObservableObject
             _checkedAt = state.CheckedAtUtc;
             // An unauthenticated reply always shows as NotActivated, whatever status the portal
             // sent.
-            Plan = state.Authenticated ? state.Status : LicenseStatus.NotActivated;
+            Plan = state.Authenticated ? state.Status : LicenseStatus.Unknown;
             // A completed check counts as proof the portal is reachable, and any exception in the
             // try marks it Unreachable.
             Portal = PortalHealth.Online;
@@ -937,7 +937,7 @@ public sealed class PlaylistLandingViewModel : ObservableObject
         catch (Exception exception)
         {
             Status = "Could not check licence: " + exception.Message;
-            Portal = PortalHealth.Unreachable;
+            Portal = PortalHealth.Offline;
             _portalCheckedAt = DateTimeOffset.Now;
             Raise(nameof(PortalCheckedLabel));
         }

@@ -66,6 +66,7 @@ public sealed partial class ProviderSetupViewModel : ObservableObject
         _status = $"Editing {editing.Name}. Saving re-authenticates and reloads its catalog.";
     }
 
+    public bool IsEditing => _editingId is not null;
     public string SaveLabel => IsEditing ? "Save changes" : "Save provider";
 
     /// <summary>

@@ -35,12 +35,12 @@ public sealed class SettingsViewModel : ObservableObject
     /// </summary>
     private AppSettings _settings = new(
         "Nebula", ApplicationLayout.Nebula, CatalogLayout.Grid, CatalogLayout.Grid, PosterGridMode.Default,
-        CatalogBrowsing.Pages, M3uSource.LegacyNetwork, MultiScreenMode.LongPress, MediaPlayerKind.LibMpv,
-        true, 1500, 750, 300, false, ReloadDays.EveryDay, 4, 0, null, 3, true, false, true, EpgSource.Provider, null,
+        CatalogBrowsing.Pages, M3uSource.Memory, MultiScreenMode.LongPress, MediaPlayerKind.LibMpv,
+        true, 1500, 750, 300, false, ReloadDays.All, 4, 0, null, 3, true, false, true, EpgSource.Provider, null,
         true, 0.8, true, 100, 100, "White", false, null, null, LiveStreamFormat.Auto, 0, false, false,
-        AspectMode.Contain, true, AudioLanguagePreference.Original, SubtitleLanguagePreference.Off, false, true, true,
-        true, false, true, MultiScreenLayout.TwoByTwo, true, 3, false, false,
-        null, "{url}", ExternalPlayerMode.Separate);
+        AspectMode.Fit, true, AudioLanguagePreference.Original, SubtitleLanguagePreference.Off, false, true, true,
+        true, false, true, MultiScreenLayout.Quad, true, 3, false, false,
+        null, "{url}", ExternalPlayerMode.ExternalWindow);
     private string _status = string.Empty;
     private ProviderProfile? _selectedProvider;
     private bool _hideAdultCategories = true;
@@ -131,13 +131,13 @@ public sealed class SettingsViewModel : ObservableObject
     public IReadOnlyList<string> Themes { get; } = new[] { "Neon", "Gold", "Midnight", "Amber", "Light", "HighContrast" };
     public IReadOnlyList<ApplicationLayoutChoice> ApplicationLayouts { get; } = new[]
     {
-        new ApplicationLayoutChoice(ApplicationLayout.Iplayer, "weldaRo layout", "The original weldaRo dashboard and navigation."),
+        new ApplicationLayoutChoice(ApplicationLayout.WeldaRo, "weldaRo layout", "The original weldaRo dashboard and navigation."),
         new ApplicationLayoutChoice(ApplicationLayout.Nova, "Nova layout", "A futuristic command deck: glowing glass section cards under a hero band. Section pages stay the same."),
         new ApplicationLayoutChoice(ApplicationLayout.Nebula, "Nebula layout", "Default. A smart-TV shell with a left icon rail and a content-first home of trending rows. Section pages stay the same."),
         new ApplicationLayoutChoice(ApplicationLayout.Cinema, "Cinema layout", "A Flixer-inspired discovery shell with a hero, content rows and section-aware search."),
         new ApplicationLayoutChoice(ApplicationLayout.LiveTvList, "Live TV list layout", "The weldaRo shell with the optimized categories, channels and preview list for Live TV.")
     };
-    public IReadOnlyList<CatalogLayout> CatalogLayouts { get; } = new[] { CatalogLayout.Grid, CatalogLayout.TitleList };
+    public IReadOnlyList<CatalogLayout> CatalogLayouts { get; } = new[] { CatalogLayout.Grid, CatalogLayout.Netflix };
     public IReadOnlyList<PosterGridChoice> PosterGrids { get; } = new[]
     {
         new PosterGridChoice(PosterGridMode.Default, "Default", "Full-size posters, as the provider serves them"),
@@ -152,28 +152,28 @@ public sealed class SettingsViewModel : ObservableObject
     public IReadOnlyList<MultiScreenModeChoice> MultiScreenModes { get; } = new[]
     {
         new MultiScreenModeChoice(MultiScreenMode.LongPress, "Long press", "Panes fill the screen. Select one, long press to choose a channel"),
-        new MultiScreenModeChoice(MultiScreenMode.ClassicTab, "Multi-screen tab", "A layout picker, channel list and Assign button under the panes")
+        new MultiScreenModeChoice(MultiScreenMode.Tabs, "Multi-screen tab", "A layout picker, channel list and Assign button under the panes")
     };
     public IReadOnlyList<M3uSourceChoice> M3uSources { get; } = new[]
     {
-        new M3uSourceChoice(M3uSource.Live, "Live cache", "Recommended for instant navigation: keeps SQLite open, warms important rows in the background and preserves loaded Live TV, Movies, Series and Settings pages."),
+        new M3uSourceChoice(M3uSource.LiveCache, "Live cache", "Recommended for instant navigation: keeps SQLite open, warms important rows in the background and preserves loaded Live TV, Movies, Series and Settings pages."),
         new M3uSourceChoice(M3uSource.Database, "SQLite cache", "Downloads and caches the provider locally, so it opens instantly afterwards and remembers favourites and resume points."),
-        new M3uSourceChoice(M3uSource.LegacyNetwork, "Network fetch", "Fetches only Live TV, Movies or Series when you open that section. Stalker Live TV does not wait for the VOD and series catalog.")
+        new M3uSourceChoice(M3uSource.Memory, "Network fetch", "Fetches only Live TV, Movies or Series when you open that section. Stalker Live TV does not wait for the VOD and series catalog.")
     };
     public IReadOnlyList<EpgSourceChoice> EpgSources { get; } = new[]
     {
         new EpgSourceChoice(EpgSource.Provider, "From the provider", "Ask the provider for each channel's guide as you select it"),
-        new EpgSourceChoice(EpgSource.CustomUrl, "Custom XMLTV file", "Read a guide from a URL, matched to channels by their tvg-id")
+        new EpgSourceChoice(EpgSource.Xmltv, "Custom XMLTV file", "Read a guide from a URL, matched to channels by their tvg-id")
     };
     public IReadOnlyList<MediaPlayerChoice> MediaPlayers { get; } = new[]
     {
         new MediaPlayerChoice(MediaPlayerKind.LibMpv, "libmpv", "Recommended · FFmpeg decode · D3D11 hardware acceleration"),
         new MediaPlayerChoice(MediaPlayerKind.FFmpeg, "FFmpeg", "Native FFmpeg/Flyleaf engine with Direct3D 11 rendering"),
-        new MediaPlayerChoice(MediaPlayerKind.ExternalProcess, "External player", "Use VLC, MPC, PotPlayer or another player already installed on this PC")
+        new MediaPlayerChoice(MediaPlayerKind.External, "External player", "Use VLC, MPC, PotPlayer or another player already installed on this PC")
     };
     public IReadOnlyList<ExternalPlayerModeChoice> ExternalPlayerModes { get; } = new[]
     {
-        new ExternalPlayerModeChoice(ExternalPlayerMode.Separate, "Separate window", "The selected media player owns its normal window and controls."),
+        new ExternalPlayerModeChoice(ExternalPlayerMode.ExternalWindow, "Separate window", "The selected media player owns its normal window and controls."),
         new ExternalPlayerModeChoice(ExternalPlayerMode.Embedded, "Inside weldaRo", "Try to host a classic Win32 player in the weldaRo screen; unsupported players fall back to their own window.")
     };
     public IReadOnlyList<string> SubtitleColors { get; } = new[] { "White", "Yellow", "Cyan", "Green" };
@@ -181,7 +181,7 @@ public sealed class SettingsViewModel : ObservableObject
     {
         new LiveStreamFormatChoice(LiveStreamFormat.Auto, "Auto", "Detect provider support and prefer a verified M3U8 manifest"),
         new LiveStreamFormatChoice(LiveStreamFormat.Ts, "TS", "Use a continuous MPEG transport stream"),
-        new LiveStreamFormatChoice(LiveStreamFormat.M3u8, "M3U8", "Force HTTP Live Streaming playlists and chunks"),
+        new LiveStreamFormatChoice(LiveStreamFormat.M3U8, "M3U8", "Force HTTP Live Streaming playlists and chunks"),
         new LiveStreamFormatChoice(LiveStreamFormat.SyntheticTs, "Synthetic TS", "Segment a continuous TS stream into a local HLS playlist for providers that only serve endless TS")
     };
     public IReadOnlyList<int> AutoReloadHours { get; } = Enumerable.Range(0, 24).ToArray();
@@ -191,7 +191,7 @@ public sealed class SettingsViewModel : ObservableObject
     public IReadOnlyList<SubtitleLanguagePreference> SubtitleLanguages { get; } = Enum.GetValues<SubtitleLanguagePreference>();
     public IReadOnlyList<MultiScreenLayout> MultiScreenLayouts { get; } = Enum.GetValues<MultiScreenLayout>();
     public ObservableCollection<Category> OrderedCategories { get; } = new();
-    public IReadOnlyList<MediaKind> OrderKinds { get; } = new[] { MediaKind.Live, MediaKind.Vod, MediaKind.Series };
+    public IReadOnlyList<MediaKind> OrderKinds { get; } = new[] { MediaKind.Live, MediaKind.Movie, MediaKind.Series };
 
     /// <summary>
     /// A new selection re-evaluates the commands that depend on the provider, then reloads the
@@ -225,13 +225,13 @@ public sealed class SettingsViewModel : ObservableObject
         }
     }
     public MultiScreenMode MultiScreenMode { get => _settings.MultiScreenMode; set { _settings = _settings with { MultiScreenMode = value }; Raise(); Raise(nameof(MultiScreenModeSummary)); } }
-    public string MultiScreenModeSummary => MultiScreenMode == MultiScreenMode.ClassicTab
+    public string MultiScreenModeSummary => MultiScreenMode == MultiScreenMode.Tabs
         ? "Built for a mouse: the layout, the channel list and Assign sit in a bar under the panes, so everything is one click away and always on screen."
         : "Built for a touch screen: the panes get the whole window, and the channel list only appears when you ask for it. Long press a pane to open it, with categories along the top.";
     public M3uSource M3uSource { get => _settings.M3uSource; set { _settings = _settings with { M3uSource = value }; Raise(); Raise(nameof(M3uSourceSummary)); Raise(nameof(ShowAutoReload)); } }
-    public string M3uSourceSummary => M3uSource == M3uSource.Live
+    public string M3uSourceSummary => M3uSource == M3uSource.LiveCache
         ? "Live cache: SQLite stays open for the app session, important categories and rows warm in the background, duplicate loads share one operation, and opened section pages keep their selection, search and content."
-        : M3uSource == M3uSource.LegacyNetwork
+        : M3uSource == M3uSource.Memory
             ? "Network fetch: nothing is downloaded when you open a playlist. Only the section you enter is requested, then its working copy is kept so favourites, hidden categories and resume points continue to work."
             : "SQLite cache: the whole provider is downloaded and stored locally the moment you open it. The first open is slow, but every open after is instant and favourites, resume points and hidden categories survive a restart.";
     public CatalogBrowsing CatalogBrowsing { get => _settings.CatalogBrowsing; set { _settings = _settings with { CatalogBrowsing = value }; Raise(); Raise(nameof(CatalogBrowsingSummary)); } }
@@ -239,7 +239,7 @@ public sealed class SettingsViewModel : ObservableObject
         ? "The scrollbar covers the whole category, so on the largest ones it becomes a very small handle."
         : "Each category is served 120 titles at a time.";
     public MediaPlayerKind MediaPlayer { get => _settings.MediaPlayer; set { _settings = _settings with { MediaPlayer = value }; Raise(); Raise(nameof(IsExternalPlayerSelected)); } }
-    public bool IsExternalPlayerSelected => MediaPlayer == MediaPlayerKind.ExternalProcess;
+    public bool IsExternalPlayerSelected => MediaPlayer == MediaPlayerKind.External;
     public string ExternalPlayerPath { get => _settings.ExternalPlayerPath ?? string.Empty; set { _settings = _settings with { ExternalPlayerPath = value }; Raise(); } }
     /// <summary>
     /// Blank arguments are stored as "{url}" so the external player always receives the stream.
@@ -261,7 +261,7 @@ public sealed class SettingsViewModel : ObservableObject
     /// <summary>
     /// Auto reload applies only to the cached sources, so it is hidden for Network fetch.
     /// </summary>
-    public bool ShowAutoReload => M3uSource is M3uSource.Database or M3uSource.Live;
+    public bool ShowAutoReload => M3uSource is M3uSource.Database or M3uSource.LiveCache;
 
     /// <summary>
     /// The auto reload days as seven checkboxes rather than a bitmask anyone should type in.
@@ -290,12 +290,12 @@ public sealed class SettingsViewModel : ObservableObject
 
     public bool AutoReloadEveryDay
     {
-        get => _settings.AutoReloadDays == ReloadDays.EveryDay;
+        get => _settings.AutoReloadDays == ReloadDays.All;
         set
         {
             // Unticking everyday clears all days instead of restoring an earlier partial set. Each
             // day box is then refreshed.
-            _settings = _settings with { AutoReloadDays = value ? ReloadDays.EveryDay : ReloadDays.None };
+            _settings = _settings with { AutoReloadDays = value ? ReloadDays.All : ReloadDays.None };
             Raise();
             foreach (string name in new[] { nameof(AutoReloadMondayOn), nameof(AutoReloadTuesdayOn), nameof(AutoReloadWednesdayOn), nameof(AutoReloadThursdayOn), nameof(AutoReloadFridayOn), nameof(AutoReloadSaturdayOn), nameof(AutoReloadSundayOn) })
             { Raise(name); }
@@ -402,7 +402,7 @@ public sealed class SettingsViewModel : ObservableObject
         set { _settings = _settings with { CustomEpgUrl = string.IsNullOrWhiteSpace(value) ? null : value.Trim() }; Raise(); Raise(nameof(EpgSummary)); }
     }
 
-    public bool IsCustomEpgEditable => EnableEpg && EpgSource == EpgSource.CustomUrl;
+    public bool IsCustomEpgEditable => EnableEpg && EpgSource == EpgSource.Xmltv;
 
     public string EpgSummary => !EnableEpg
         ? "Programme information is off. Live TV shows channel names only."
@@ -786,7 +786,7 @@ public sealed class SettingsViewModel : ObservableObject
         // the player to External, but nothing is saved until the user saves.
         if (dialog.ShowDialog() != true) { return; }
         ExternalPlayerPath = dialog.FileName;
-        MediaPlayer = MediaPlayerKind.ExternalProcess;
+        MediaPlayer = MediaPlayerKind.External;
         Status = $"Selected {System.IO.Path.GetFileNameWithoutExtension(dialog.FileName)}. Save playback settings to apply it.";
     }
 
@@ -794,17 +794,17 @@ public sealed class SettingsViewModel : ObservableObject
     {
         // External player is saved only with a path to a file that exists now. On failure nothing
         // is saved and the theme is not applied.
-        if (_settings.MediaPlayer == MediaPlayerKind.ExternalProcess &&
+        if (_settings.MediaPlayer == MediaPlayerKind.External &&
             (string.IsNullOrWhiteSpace(_settings.ExternalPlayerPath) || !System.IO.File.Exists(_settings.ExternalPlayerPath)))
         { Status = "Choose a valid external media-player executable before selecting External player."; return; }
 
         // The Cinema layout needs a local cache. Network fetch is moved up to Live cache on apply,
         // and the summary bindings are refreshed so the picker shows the switch. Database cache is
         // left as it is.
-        bool switchedCinemaCache = _settings.ApplicationLayout == ApplicationLayout.Cinema && _settings.M3uSource == M3uSource.LegacyNetwork;
+        bool switchedCinemaCache = _settings.ApplicationLayout == ApplicationLayout.Cinema && _settings.M3uSource == M3uSource.Memory;
         if (switchedCinemaCache)
         {
-            _settings = _settings with { M3uSource = M3uSource.Live };
+            _settings = _settings with { M3uSource = M3uSource.LiveCache };
             Raise(nameof(M3uSource));
             Raise(nameof(M3uSourceSummary));
         }
