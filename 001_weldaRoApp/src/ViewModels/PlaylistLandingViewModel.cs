@@ -995,8 +995,8 @@ public sealed class PlaylistLandingViewModel : ObservableObject
     private void RaiseSelectionCommands()
     {
         (TestPortalCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
-        (EditPlaylistCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
-        (DeletePlaylistCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
+        (EditPlaylistCommand as RelayCommand)?.RaiseCanExecuteChanged();
+        (DeletePlaylistCommand as RelayCommand)?.RaiseCanExecuteChanged();
         (MoveLeftCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
         (MoveRightCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
     }
