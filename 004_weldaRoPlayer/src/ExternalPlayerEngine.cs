@@ -43,7 +43,7 @@ public sealed class ExternalPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
         // the stream address.
         _arguments = string.IsNullOrWhiteSpace(arguments) ? "{url}" : arguments;
         _mode = mode;
-        _surface.SetEmbedded(mode == ExternalPlayerMode.EmbeddedWindow);
+        _surface.SetEmbedded(mode == ExternalPlayerMode.Embedded);
     }
 
     public async Task PlayAsync(Uri source, bool isLive, CancellationToken cancellationToken = default)
@@ -58,7 +58,7 @@ public sealed class ExternalPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
         // read from the relay at once.
         await StopProcessAsync(cancellationToken).ConfigureAwait(false);
         var localSource = await _proxy.CreatePlaybackUriAsync(source, isLive, cancellationToken).ConfigureAwait(false);
-        var hostHandle = _mode == ExternalPlayerMode.EmbeddedWindow
+        var hostHandle = _mode == ExternalPlayerMode.Embedded
             ? await _surface.GetHostHandleAsync(cancellationToken).ConfigureAwait(false)
             : IntPtr.Zero;
         var startInfo = new ProcessStartInfo
@@ -77,7 +77,7 @@ public sealed class ExternalPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
         process.Exited += ProcessExited;
 
         // When the arguments pass the host handle, the player attaches itself; otherwise its window is embedded.
-        if (_mode == ExternalPlayerMode.EmbeddedWindow)
+        if (_mode == ExternalPlayerMode.Embedded)
         {
             // A "{host}" placeholder means the handle was already passed on the command line, so
             // window capture is skipped and embedding is assumed to succeed.

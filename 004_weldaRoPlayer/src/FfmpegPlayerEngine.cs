@@ -64,7 +64,7 @@ public sealed class FfmpegPlayerEngine:IMediaPlayerEngine
 		set=>_player.Audio.Volume=Math.Clamp(value,0,100);
 	}
 	public event EventHandler<PlayerStateChangedEventArgs>? StateChanged;
-	public void Configure(bool hardwareDecoding,int networkCachingMs,bool adaptivePlayback=true,AppAspectMode aspectMode=AppAspectMode.Auto)
+	public void Configure(bool hardwareDecoding,int networkCachingMs,bool adaptivePlayback=true,AppAspectMode aspectMode=AppAspectMode.Fit)
 	{
 		_player.Config.Video.VideoAcceleration=hardwareDecoding;
 		// The buffer is set in ticks after clamping to 100–15000 ms, so 2000 ms becomes 20,000,000
@@ -84,8 +84,8 @@ public sealed class FfmpegPlayerEngine:IMediaPlayerEngine
 		_player.Config.Video.AspectRatio=mode switch
 		{
 			AppAspectMode.Fill=>AspectRatio.Fill,
-			AppAspectMode.Cinematic=>new AspectRatio(21,9),
-			AppAspectMode.AlwaysAny=>AspectRatio.Keep,
+			AppAspectMode.Zoom=>new AspectRatio(21,9),
+			AppAspectMode.Original=>AspectRatio.Keep,
 			_=>AspectRatio.Keep
 		};
 	}

@@ -25,6 +25,7 @@ public sealed class LibMpvPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
     private int _vodCachingSeconds = 300;
     private bool _adaptivePlayback = true;
     private AspectMode _aspectMode;
+    private int _volume = 80;
 
     public LibMpvPlayerEngine(ILogger<LibMpvPlayerEngine> logger, ILocalPlaybackProxy proxy)
     { _logger = logger; _proxy = proxy; }
@@ -32,14 +33,14 @@ public sealed class LibMpvPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
     public object View => _surface;
     public bool IsPlaying => _isPlaying;
     /// <summary>
-    /// Before initialization the getter returns 80 and the setter does nothing, since SetProperty
-    /// needs a context.
+    /// Before initialization the value is kept and handed to mpv as its "volume" option, so a pane
+    /// or preview muted before its first play starts silent.
     /// </summary>
-    public int Volume { get => (int)Math.Round(GetDouble("volume", 80)); set => SetProperty("volume", Math.Clamp(value, 0, 100).ToString(CultureInfo.InvariantCulture)); }
+    public int Volume { get => (int)Math.Round(GetDouble("volume", _volume)); set { _volume = Math.Clamp(value, 0, 100); SetProperty("volume", _volume.ToString(CultureInfo.InvariantCulture)); } }
     public event EventHandler<PlayerStateChangedEventArgs>? StateChanged;
 
     /// <summary>Apply user playback preferences; call before <see cref="PlayAsync"/> (or at app launch).</summary>
-    public void Configure(bool hardwareDecoding, int networkCachingMs, bool adaptivePlayback = true, AspectMode aspectMode = AspectMode.Automatic, int vodCachingSeconds = 300)
+    public void Configure(bool hardwareDecoding, int networkCachingMs, bool adaptivePlayback = true, AspectMode aspectMode = AspectMode.Fit, int vodCachingSeconds = 300)
     {
         _hardwareDecoding = hardwareDecoding;
         // Clamped here so the cache settings never get a zero or runaway value.
@@ -185,10 +186,12 @@ public sealed class LibMpvPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
         // Apply customization immediately to the embedded/libass subtitle renderer.
         var scale = Math.Clamp(appearance.SizePercent, 60, 180) / 100.0;
         SetProperty("sub-scale", scale.ToString("0.##", CultureInfo.InvariantCulture));
-        SetProperty("sub-opacity", Math.Clamp(appearance.OpacityPercent, 20, 100).ToString(CultureInfo.InvariantCulture));
+        // mpv has no subtitle opacity of its own; it is the alpha of sub-color (#AARRGGBB), so 50 %
+        // becomes the alpha 80 (hex).
+        var alpha = (int)Math.Round(Math.Clamp(appearance.OpacityPercent, 20, 100) * 255 / 100.0);
         // Unknown color names fall back to white.
-        var color = appearance.Color switch { "Yellow" => "#FFFF00", "Cyan" => "#00E5FF", "Green" => "#66FF99", _ => "#FFFFFF" };
-        SetProperty("sub-color", color);
+        var color = appearance.Color switch { "Yellow" => "FFFF00", "Cyan" => "00E5FF", "Green" => "66FF99", _ => "FFFFFF" };
+        SetProperty("sub-color", $"#{alpha:X2}{color}");
         return Task.CompletedTask;
     }
 
@@ -279,7 +282,9 @@ public sealed class LibMpvPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
             // cache=yes keeps a shared worker buffer warm so switches after an initial load do not restart
             // from zero.
             SetOption("cache", "yes");
-            SetOption("background", "#000000");
+            // Since mpv 0.38 "background" picks a mode and the colour has its own option.
+            SetOption("background-color", "#000000");
+            SetOption("volume", _volume.ToString(CultureInfo.InvariantCulture));
 
             // Initial priming profile; ApplyCacheProfile() then chooses the live or VOD cap.
             SetOption("demuxer-readahead-secs", Math.Max(0.1, _networkCachingMs / 1000.0).ToString("0.###", CultureInfo.InvariantCulture));
@@ -326,7 +331,15 @@ public sealed class LibMpvPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
             switch ((MpvEventId)mpvEvent.EventId)
             {
                 case MpvEventId.StartFile: OnState("Opening"); break;
-                case MpvEventId.EndFile: _isPlaying = false; OnState("Ended"); break;
+                case MpvEventId.EndFile:
+                    _isPlaying = false;
+                    // mpv_event_end_file begins with int reason and int error. Only reason 0 (end of
+                    // file) is an end and 4 a failure; a stop or a replacing loadfile also ends the
+                    // old file, and must not advance or reconnect.
+                    var reason = mpvEvent.Data == nint.Zero ? 0 : Marshal.ReadInt32(mpvEvent.Data);
+                    if (reason == 0) OnState("Ended");
+                    else if (reason == 4) OnState("Error", $"libmpv could not play the stream ({Marshal.ReadInt32(mpvEvent.Data, 4)}).");
+                    break;
                 case MpvEventId.FileLoaded: _isPlaying = true; OnState("Playing"); break;
                 case MpvEventId.Idle: _isPlaying = false; break;
                 case MpvEventId.VideoReconfig:
