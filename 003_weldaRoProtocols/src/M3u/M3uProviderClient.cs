@@ -18,7 +18,7 @@ public sealed class M3uProviderClient : IProviderClient
         _parser = parser;
     }
 
-    public ProviderKind Kind => ProviderKind.M3u;
+    public ProviderKind Kind => ProviderKind.M3U;
 
     public async Task<ProviderTestResult> TestAsync(
         ProviderProfile profile,
