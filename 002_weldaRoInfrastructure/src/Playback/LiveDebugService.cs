@@ -22,7 +22,7 @@ public sealed partial class LiveDebugService : ILiveDebugService
         {
             if (_isEnabled == value) return;
             _isEnabled = value;
-            if (value) Write(LiveDebugLevel.Information, "SYSTEM", "CAPTURE", "Live diagnostics capture enabled.");
+            if (value) Write(LiveDebugLevel.Info, "SYSTEM", "CAPTURE", "Live diagnostics capture enabled.");
         }
     }
 

@@ -27,7 +27,7 @@ public sealed class M3uHttpsCompatibility
     }
 
     public bool ShouldArm(AppSettings settings, ProviderProfile? activeProvider)
-        => settings?.M3uHttpsCompatibility == true && activeProvider is not null && activeProvider.Kind == ProviderKind.M3uUrl;
+        => settings?.M3uHttpsCompatibility == true && activeProvider is not null && activeProvider.Kind == ProviderKind.M3U;
 
     public bool Validate(object? sender, X509Certificate? certificate, X509Chain? chain, SslPolicyErrors errors)
     {

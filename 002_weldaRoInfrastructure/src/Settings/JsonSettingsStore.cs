@@ -21,7 +21,7 @@ public sealed class JsonSettingsStore : ISettingsStore
         await using var stream = File.OpenRead(_path);
         var loaded = await JsonSerializer.DeserializeAsync<AppSettings>(stream, Options, cancellationToken).ConfigureAwait(false) ?? new AppSettings();
         return loaded.MediaPlayer == MediaPlayerKind.External && string.IsNullOrWhiteSpace(loaded.ExternalPlayerPath)
-            ? loaded with { MediaPlayer = MediaPlayerKind.Native } : loaded;
+            ? loaded with { MediaPlayer = MediaPlayerKind.LibMpv } : loaded;
     }
 
     public async Task SaveAsync(AppSettings settings, CancellationToken cancellationToken = default)

@@ -43,7 +43,7 @@ public sealed class LiveCatalogCache : ICatalogRepository, IResumeRepository, IL
             // Turning the cache off clears everything, so entries cannot reappear from old memory
             // if it is turned back on later.
             Invalidate();
-            _log.Write(LiveDebugLevel.Performance, "PERFORMANCE", "LIVE_CACHE_DISABLED",
+            _log.Write(LiveDebugLevel.Trace, "PERFORMANCE", "LIVE_CACHE_DISABLED",
                 "Live cache disabled; reads use SQLite directly.");
             return;
         }
@@ -53,7 +53,7 @@ public sealed class LiveCatalogCache : ICatalogRepository, IResumeRepository, IL
         {
             Invalidate(oldProvider);
         }
-        _log.Write(LiveDebugLevel.Performance, "PERFORMANCE", "LIVE_CACHE_ENABLED",
+        _log.Write(LiveDebugLevel.Trace, "PERFORMANCE", "LIVE_CACHE_ENABLED",
             "Live cache enabled" + (activeProviderId is null ? string.Empty :
                 $" for {activeProviderId.Value:D}") + ".");
     }
@@ -126,7 +126,7 @@ public sealed class LiveCatalogCache : ICatalogRepository, IResumeRepository, IL
                 await WarmPreviewAsync(providerId, kinds[index], category.Id, false, false, 30, "background", cancellationToken).ConfigureAwait(false);
             }
         }
-        _log.Write(LiveDebugLevel.Performance, "PERFORMANCE", "PRELOAD_COMPLETE",
+        _log.Write(LiveDebugLevel.Trace, "PERFORMANCE", "PRELOAD_COMPLETE",
             $"Live cache preloaded categories, personal rows and bounded previews in {timer.ElapsedMilliseconds}ms.",
             elapsed: timer.Elapsed);
     }
@@ -142,15 +142,15 @@ public sealed class LiveCatalogCache : ICatalogRepository, IResumeRepository, IL
         {
             if (IsFresh(entry.StoredAtUtc))
             {
-                State(key.LogKey, CatalogLoadState.Ready);
+                State(key.LogKey, CatalogLoadState.Loaded);
                 Hit(key.LogKey, entry.Value.Count);
                 return entry.Value;
             }
-            State(key.LogKey, CatalogLoadState.StaleRefreshing);
+            State(key.LogKey, CatalogLoadState.Stale);
             // The refresh is started but not awaited, and the stale value is returned at once. A
             // failed refresh still marks the key Failed, but the old entry stays cached.
             StartCategoryLoad(key);
-            _log.Write(LiveDebugLevel.Performance, "CACHE", "STALE", $"{key.LogKey}: returned stale categories and refreshing in background.");
+            _log.Write(LiveDebugLevel.Trace, "CACHE", "STALE", $"{key.LogKey}: returned stale categories and refreshing in background.");
             return entry.Value;
         }
         Miss(key.LogKey);
@@ -169,13 +169,13 @@ public sealed class LiveCatalogCache : ICatalogRepository, IResumeRepository, IL
         {
             if (IsFresh(entry.StoredAtUtc))
             {
-                State(key.LogKey, CatalogLoadState.Ready);
+                State(key.LogKey, CatalogLoadState.Loaded);
                 Hit(key.LogKey, entry.Value.Count);
                 return entry.Value;
             }
-            State(key.LogKey, CatalogLoadState.StaleRefreshing);
+            State(key.LogKey, CatalogLoadState.Stale);
             StartItemLoad(key);
-            _log.Write(LiveDebugLevel.Performance, "CACHE", "STALE", $"{key.LogKey}: returned stale items and refreshing in background.");
+            _log.Write(LiveDebugLevel.Trace, "CACHE", "STALE", $"{key.LogKey}: returned stale items and refreshing in background.");
             return entry.Value;
         }
         // Only taken on a miss for a specific category while an "all" entry exists. The slice
@@ -330,7 +330,7 @@ public sealed class LiveCatalogCache : ICatalogRepository, IResumeRepository, IL
             var value = (await _store.GetCategoriesAsync(key.ProviderId, key.Kind).ConfigureAwait(false)).ToArray();
             if (VersionMatches(key.ProviderId, version))
                 _categories[key] = new CacheEntry<IReadOnlyList<Category>>(value, DateTimeOffset.UtcNow, version.GlobalVersion, version.ProviderVersion);
-            State(key.LogKey, CatalogLoadState.Ready);
+            State(key.LogKey, CatalogLoadState.Loaded);
             DatabaseLoaded(key.LogKey, value.Length, timer);
             return value;
         }
@@ -363,7 +363,7 @@ public sealed class LiveCatalogCache : ICatalogRepository, IResumeRepository, IL
             var value = (await _store.GetItemsAsync(key.ProviderId, key.Kind, key.CategoryId).ConfigureAwait(false)).ToArray();
             if (VersionMatches(key.ProviderId, version))
                 _items[key] = new CacheEntry<IReadOnlyList<MediaItem>>(value, DateTimeOffset.UtcNow, version.GlobalVersion, version.ProviderVersion);
-            State(key.LogKey, CatalogLoadState.Ready);
+            State(key.LogKey, CatalogLoadState.Loaded);
             DatabaseLoaded(key.LogKey, value.Length, timer);
             return value;
         }
@@ -434,17 +434,17 @@ public sealed class LiveCatalogCache : ICatalogRepository, IResumeRepository, IL
     private void State(string key, CatalogLoadState state) => _states[key] = state;
 
     private void Hit(string key, int count)
-        => _log.Write(LiveDebugLevel.Performance, "CACHE", "HIT", $"{key}: {count:N0} rows from memory.");
+        => _log.Write(LiveDebugLevel.Trace, "CACHE", "HIT", $"{key}: {count:N0} rows from memory.");
 
     private void Miss(string key)
     {
-        // A miss resets the state to Idle. The load it then starts moves it on to Loading.
-        State(key, CatalogLoadState.Idle);
-        _log.Write(LiveDebugLevel.Performance, "CACHE", "MISS", $"{key}: querying SQLite.");
+        // A miss resets the state to NotLoaded. The load it then starts moves it on to Loading.
+        State(key, CatalogLoadState.NotLoaded);
+        _log.Write(LiveDebugLevel.Trace, "CACHE", "MISS", $"{key}: querying SQLite.");
     }
 
     private void DatabaseLoaded(string key, int count, Stopwatch timer)
-        => _log.Write(LiveDebugLevel.Performance, "DATABASE", "LOAD",
+        => _log.Write(LiveDebugLevel.Trace, "DATABASE", "LOAD",
             $"{key}: loaded {count:N0} rows in {timer.ElapsedMilliseconds}ms.", elapsed: timer.Elapsed);
 
     private readonly record struct CategoryKey(Guid ProviderId, MediaKind Kind)
