@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.Data.Sqlite;
 using weldaRo.Core.Domain;
 using weldaRo.Infrastructure.Licensing;
+using weldaRo.Infrastructure.Storage;
+using weldaRo.Stubs.CredentialVault;
 
 namespace weldaRo.Tests.Licensing;
 
@@ -10,7 +13,20 @@ public sealed class LicensingTests(ProviderServerFixture server) : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("weldaRo-licensing-").FullName;
 
-    public void Dispose() => Directory.Delete(_folder, recursive: true);
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, recursive: true);
+    }
+
+    // The portal pairs devices by address, so each test is a device of its own.
+    private static DeviceIdentity NewDevice()
+    {
+        var bytes = Guid.NewGuid().ToByteArray();
+        return new DeviceIdentity(Guid.NewGuid().ToString("N"), "ABC234", "derived", [$"02:{bytes[0]:x2}:{bytes[1]:x2}:{bytes[2]:x2}:{bytes[3]:x2}:{bytes[4]:x2}"]);
+    }
+
+    private SqliteStore NewStore() => new(new MemoryCredentialVault(), Path.Combine(_folder, "weldaRo.db"));
 
     [Fact]
     public async Task DeviceIdentityPersistsAndTheServerCodeReplacesTheDerivedOneUntilReset()
@@ -34,8 +50,7 @@ public sealed class LicensingTests(ProviderServerFixture server) : IDisposable
     public async Task PortalCheckGrantsNoPlaybackAndActivationIsRefusedWithTheMessage()
     {
         var client = new LicenseClient(server.CreateClient());
-        var identity = await new DeviceIdentityService(Path.Combine(_folder, "device.json")).GetOrCreateAsync();
-
+        var identity = NewDevice();
         var state = await client.CheckAsync(identity, "1.0.0", "x64");
         Assert.True(state.Authenticated);
         Assert.False(string.IsNullOrEmpty(state.DeviceCode));
@@ -60,6 +75,58 @@ public sealed class LicensingTests(ProviderServerFixture server) : IDisposable
         Assert.Equal(PortalHealth.Offline, await offline.PingAsync());
         // The check has no answer to give, so callers keep their state and show the licence offline.
         await Assert.ThrowsAsync<HttpRequestException>(() => offline.CheckAsync(
-            new DeviceIdentity("install", "ABC234", "derived", ["02:00:00:00:00:01"]), "1.0.0", "x64"));
+            NewDevice(), "1.0.0", "x64"));
+    }
+
+    [Fact]
+    public async Task LocalLoginIsPushedOnceAndComesBackFromThePortalAsTheSamePlaylist()
+    {
+        var store = NewStore();
+        var sync = new PortalPlaylistSync(store, store);
+        var client = new LicenseClient(server.CreateClient());
+        var login = new ProviderProfile(Guid.NewGuid(), "Typed here", ProviderKind.Xtream, new Uri("http://provider.example/"));
+        await store.SaveAsync(login, new ProviderCredentials("bob", "pw"));
+        var device = NewDevice();
+        var state = await client.CheckAsync(device, "1.0.0", "x64");
+        var identity = device with { DisplayCode = state.DeviceCode! };
+
+        Assert.Equal(1, await sync.PushLocalPlaylistsAsync(client, identity, state));
+        var pushed = Assert.Single(await store.GetAllPlaylistsAsync());
+        Assert.Equal(login.Id, pushed.Id);
+        Assert.False(pushed.IsLocal);
+
+        var after = await client.CheckAsync(identity, "1.0.0", "x64");
+        Assert.Equal(pushed.PortalId, Assert.Single(after.Playlists!).Id);
+        Assert.Equal(0, await sync.PushLocalPlaylistsAsync(client, identity, after));
+        Assert.Equal(0, await sync.SyncAsync(after));
+        Assert.Single(await store.GetAllAsync());
+    }
+
+    [Fact]
+    public async Task SyncStoresPortalPlaylistsWithKindCredentialsAndLockAndSkipsDismissedOnes()
+    {
+        var store = NewStore();
+        var sync = new PortalPlaylistSync(store, store);
+        var state = new LicenseState(LicenseStatus.Unknown, DateTimeOffset.UtcNow, null, null, Playlists:
+        [
+            new PortalPlaylist("p1", "Home", "http://provider.example/", "xtream", User: "alice", Pass: "secret", IsLocked: true),
+            new PortalPlaylist("p2", "Box", "http://portal.example/c/", "stalker", Mac: "00:1a:79:00:00:01", DeviceId: "D1", DeviceId2: "D2", SerialNumber: "SN1"),
+            new PortalPlaylist("p3", "List", "http://provider.example/get.php", "m3u"),
+        ]);
+
+        Assert.Equal(3, await sync.SyncAsync(state));
+        var records = (await store.GetAllPlaylistsAsync()).ToDictionary(record => record.PortalId!);
+        Assert.Equal([ProviderKind.Xtream, ProviderKind.Stalker, ProviderKind.M3U], new[] { "p1", "p2", "p3" }.Select(id => records[id].Kind));
+        Assert.True(records["p1"].IsLocked);
+        Assert.False(records["p2"].IsLocked || records["p2"].IsLocal);
+        Assert.Equal(new ProviderCredentials("alice", "secret"), await store.GetCredentialsAsync(records["p1"].Id));
+        Assert.Equal(new ProviderCredentials(PortalMac: "00:1a:79:00:00:01", SerialNumber: "SN1", DeviceId: "D1", DeviceId2: "D2"), await store.GetCredentialsAsync(records["p2"].Id));
+
+        // The landing page dismisses a portal playlist and deletes it; the next sync must not
+        // bring it back, and the unchanged ones count as nothing new.
+        await store.DismissPortalPlaylistAsync(records["p3"].Id);
+        await store.DeleteAsync(records["p3"].Id);
+        Assert.Equal(0, await sync.SyncAsync(state));
+        Assert.DoesNotContain(await store.GetAllPlaylistsAsync(), record => record.PortalId == "p3");
     }
 }
