@@ -20,6 +20,7 @@ namespace weldaRo.Stubs.ProviderServer
             app.MapGet("/health", () => Results.Text("ok"));
             app.MapPlaylist(catalog);
             app.MapTmdb(catalog);
+            app.MapLicensePortal();
             return app;
         }
     }
