@@ -20,6 +20,8 @@ namespace weldaRo.Stubs.ProviderServer
             app.MapGet("/health", () => Results.Text("ok"));
             app.MapPlaylist(catalog);
             app.MapTmdb(catalog);
+            app.MapXtream(catalog);
+            app.MapStalker(catalog);
             return app;
         }
     }
