@@ -106,18 +106,6 @@ public sealed class StalkerPortalClient : IProviderClient, IOnDemandCatalogClien
             : await CategoriesAsync(session, profile, credentials, kind, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<IReadOnlyList<Category>> CategoriesAsync(
-        PortalSession session, ProviderProfile profile, ProviderCredentials credentials, MediaKind kind, CancellationToken cancellationToken)
-    {
-        var action = kind == MediaKind.Live ? "get_genres" : "get_categories";
-        var answer = await CallAsync(profile, credentials, session.Token, new() { ["type"] = Type(kind), ["action"] = action }, cancellationToken).ConfigureAwait(false);
-        // "*" is the portal's own "All" entry, not a category of its own.
-        return answer.EnumerateArray()
-            .Where(entry => Text(entry, "id") is { } id && id != "*")
-            .Select(entry => new Category(Text(entry, "id")!, Text(entry, "title") ?? string.Empty, kind))
-            .ToArray();
-    }
-
     public async Task<IReadOnlyList<MediaItem>> LoadCategoryItemsAsync(
         ProviderProfile profile,
         ProviderCredentials credentials,
@@ -284,6 +272,18 @@ public sealed class StalkerPortalClient : IProviderClient, IOnDemandCatalogClien
         session.Genres = genres;
         session.Channels = channels;
         return (genres, channels);
+    }
+
+    private async Task<IReadOnlyList<Category>> CategoriesAsync(
+        PortalSession session, ProviderProfile profile, ProviderCredentials credentials, MediaKind kind, CancellationToken cancellationToken)
+    {
+        var action = kind == MediaKind.Live ? "get_genres" : "get_categories";
+        var answer = await CallAsync(profile, credentials, session.Token, new() { ["type"] = Type(kind), ["action"] = action }, cancellationToken).ConfigureAwait(false);
+        // "*" is the portal's own "All" entry, not a category of its own.
+        return answer.EnumerateArray()
+            .Where(entry => Text(entry, "id") is { } id && id != "*")
+            .Select(entry => new Category(Text(entry, "id")!, Text(entry, "title") ?? string.Empty, kind))
+            .ToArray();
     }
 
     private static MediaItem Channel(PortalSession session, JsonElement entry)
