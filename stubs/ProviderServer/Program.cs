@@ -21,6 +21,8 @@ namespace weldaRo.Stubs.ProviderServer
             app.MapPlaylist(catalog);
             app.MapTmdb(catalog);
             app.MapLicensePortal();
+            app.MapXtream(catalog);
+            app.MapStalker(catalog);
             return app;
         }
     }
