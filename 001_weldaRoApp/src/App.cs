@@ -218,7 +218,9 @@ public partial class App : Application
 
             // Host shutdown is capped at 3 seconds so exit cannot hang on a slow service.
             await _host.StopAsync(TimeSpan.FromSeconds(3));
-            _host.Dispose();
+            // The engines release native players asynchronously only, so the container is disposed
+            // asynchronously too.
+            await ((IAsyncDisposable)_host).DisposeAsync();
         }
         _instance?.Dispose();
         base.OnExit(e);
