@@ -18,6 +18,7 @@ namespace weldaRo.Stubs.ProviderServer
             var app = builder.Build();
             var catalog = Catalog.Load(Path.Combine(AppContext.BaseDirectory, "catalog.json"));
             app.MapGet("/health", () => Results.Text("ok"));
+            app.MapStreams(catalog);
             return app;
         }
     }
