@@ -37,7 +37,7 @@ public sealed class DownloadTests(ProviderServerFixture server) : IDisposable
         Assert.Equal(await server.CreateClient().GetByteArrayAsync("movie/demo/secret/5001.mp4"), await File.ReadAllBytesAsync(file.Path));
         Assert.Empty(downloads.Active);
 
-        Assert.Null(await downloads.StartAsync(movie, null));
+        Assert.Null(await downloads.StartAsync(movie, new Uri(server.BaseUri, "movie/demo/secret/5001.mp4")));
         Assert.Equal("The Long Road (2019) is already downloaded.", downloads.LastRefusal);
         Assert.True(await downloads.DeleteAsync(file.Key));
         Assert.False(await downloads.IsDownloadedAsync(file.Key));

@@ -14,7 +14,7 @@ public sealed class PlaybackProxyTests(ProviderServerFixture server) : IDisposab
 {
     private const string Agent = "weldaRo-test/1.0";
     private readonly string _folder = Directory.CreateTempSubdirectory("weldaRo-proxy-").FullName;
-    private readonly HttpClient _player = new();
+    private readonly HttpClient _player = new(new SocketsHttpHandler { AllowAutoRedirect = false });
 
     [Fact]
     public async Task LiveAndVodPlayThroughTheLoopbackRelayByteForByte()
