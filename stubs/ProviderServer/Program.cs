@@ -23,6 +23,7 @@ namespace weldaRo.Stubs.ProviderServer
             app.MapLicensePortal();
             app.MapXtream(catalog);
             app.MapStalker(catalog);
+            app.MapStreams(catalog);
             return app;
         }
     }
