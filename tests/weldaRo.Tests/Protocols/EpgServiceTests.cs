@@ -12,10 +12,10 @@ public sealed class EpgServiceTests(ProviderServerFixture server)
     [Fact]
     public async Task ProviderGuideGivesNowAndNextByTvgId()
     {
-        var stores = new InMemoryStores(new AppSettings());
+        using var stores = new TempStores();
         var xtream = new ProviderProfile(Guid.NewGuid(), "Xtream", ProviderKind.Xtream, server.BaseUri);
-        await stores.SaveAsync(xtream, new ProviderCredentials("demo", "secret"));
-        var epg = new EpgService(server.CreateClient(), stores, stores);
+        await stores.Sqlite.SaveAsync(xtream, new ProviderCredentials("demo", "secret"));
+        var epg = new EpgService(server.CreateClient(), stores.Settings, stores.Sqlite);
 
         var guide = EpgGuide.ResolveNowNext(await epg.GetAsync(xtream, WorldNews), DateTimeOffset.UtcNow);
         Assert.Equal(("Morning Bulletin", "Business Hour"), (guide.Now?.Title, guide.Next?.Title));
@@ -26,18 +26,19 @@ public sealed class EpgServiceTests(ProviderServerFixture server)
     public async Task CustomXmltvUrlFallsBackToTheProviderUrlAndCanBeTurnedOff()
     {
         var guideUrl = new Uri(server.BaseUri, "xmltv.php?username=demo&password=secret").AbsoluteUri;
-        var stores = new InMemoryStores(new AppSettings(EpgSource: EpgSource.Xmltv));
+        using var stores = new TempStores();
+        await stores.Settings.SaveAsync(new AppSettings(EpgSource: EpgSource.Xmltv));
         var m3u = new ProviderProfile(Guid.NewGuid(), "M3U", ProviderKind.M3U, new Uri("http://tv.example/list.m3u"), EpgUrl: guideUrl);
-        var epg = new EpgService(server.CreateClient(), stores, stores);
+        var epg = new EpgService(server.CreateClient(), stores.Settings, stores.Sqlite);
 
         var entries = await epg.GetAsync(m3u, WorldNews with { EpgChannelId = "GOALTV.example" });
         Assert.Equal("Match Day", EpgGuide.ResolveNowNext(entries, DateTimeOffset.UtcNow).Now?.Title);
 
-        stores.Settings = stores.Settings with { CustomEpgUrl = new Uri(server.BaseUri, "xmltv.php?username=demo&password=wrong").AbsoluteUri };
+        await stores.Settings.SaveAsync(await stores.Settings.LoadAsync() with { CustomEpgUrl = new Uri(server.BaseUri, "xmltv.php?username=demo&password=wrong").AbsoluteUri });
         epg.Clear();
         Assert.Empty(await epg.GetAsync(m3u, WorldNews));
 
-        stores.Settings = new AppSettings(EnableEpg: false);
+        await stores.Settings.SaveAsync(new AppSettings(EnableEpg: false));
         Assert.Empty(await epg.GetAsync(m3u, WorldNews));
     }
 }

@@ -13,7 +13,7 @@ public sealed class PlaybackSourceResolverTests(ProviderServerFixture server)
     [Fact]
     public async Task XtreamStreamsAreAddressedByFolderAccountAndId()
     {
-        var services = new ProviderServices(server);
+        using var services = new ProviderServices(server);
         var resolver = services.Resolver;
         string? PathOf(PlaybackSource? source) => source?.Uri.AbsolutePath;
 
@@ -29,7 +29,7 @@ public sealed class PlaybackSourceResolverTests(ProviderServerFixture server)
     [Fact]
     public async Task SeriesDetailsAndTheStreamLimitComeFromTheProvider()
     {
-        var services = new ProviderServices(server);
+        using var services = new ProviderServices(server);
         var details = await services.Resolver.GetSeriesDetailsAsync(services.Xtream, Series);
 
         Assert.Equal([(1, "Season 1", 2), (2, "Season 2", 1)], details!.Seasons.Select(season => (season.Number, season.Name, season.Episodes.Count)));
@@ -43,7 +43,7 @@ public sealed class PlaybackSourceResolverTests(ProviderServerFixture server)
     [Fact]
     public async Task PortalMintsALinkForEachPlayAndRefusesAnUnboundMac()
     {
-        var services = new ProviderServices(server);
+        using var services = new ProviderServices(server);
         var resolver = services.Resolver;
 
         var first = await resolver.ResolveAsync(services.Stalker, Channel);
@@ -64,7 +64,7 @@ public sealed class PlaybackSourceResolverTests(ProviderServerFixture server)
     [Fact]
     public async Task PlaylistEntriesPlayTheirOwnStream()
     {
-        var services = new ProviderServices(server);
+        using var services = new ProviderServices(server);
         var m3u = new ProviderProfile(Guid.NewGuid(), "M3U", ProviderKind.M3U, new Uri(server.BaseUri, "get.php"));
         var stream = new Uri("http://tv.example/news.m3u8");
 

@@ -10,7 +10,7 @@ public sealed class ProviderClientTests(ProviderServerFixture server)
     [Fact]
     public async Task XtreamTestReportsExpiryAndConnectionsAndRefusesAWrongPassword()
     {
-        var services = new ProviderServices(server);
+        using var services = new ProviderServices(server);
         var xtream = services.Clients.Get(ProviderKind.Xtream);
 
         var result = await xtream.TestAsync(services.Xtream, ProviderServices.XtreamLogin);
@@ -25,7 +25,7 @@ public sealed class ProviderClientTests(ProviderServerFixture server)
     [Fact]
     public async Task XtreamLoadsTheWholeCatalogOrOneSection()
     {
-        var services = new ProviderServices(server);
+        using var services = new ProviderServices(server);
         var xtream = services.Clients.Get(ProviderKind.Xtream);
 
         var whole = await xtream.LoadCatalogAsync(services.Xtream, ProviderServices.XtreamLogin);
@@ -42,7 +42,7 @@ public sealed class ProviderClientTests(ProviderServerFixture server)
     [Fact]
     public async Task OnDemandClientsListCategoriesAndTheItemsOfOne()
     {
-        var services = new ProviderServices(server);
+        using var services = new ProviderServices(server);
         foreach (var (profile, credentials) in new[] { (services.Xtream, ProviderServices.XtreamLogin), (services.Stalker, ProviderServices.BoundMac) })
         {
             var client = (IOnDemandCatalogClient)services.Clients.Get(profile.Kind);
@@ -56,7 +56,7 @@ public sealed class ProviderClientTests(ProviderServerFixture server)
     [Fact]
     public async Task StalkerWarmUpKeepsTheChannelTableAndTheWholeCatalogLoads()
     {
-        var services = new ProviderServices(server);
+        using var services = new ProviderServices(server);
         var portal = services.Portal;
         await portal.WarmUpAsync(services.Stalker, ProviderServices.BoundMac);
 
@@ -70,7 +70,7 @@ public sealed class ProviderClientTests(ProviderServerFixture server)
     [Fact]
     public async Task UnboundMacIsReportedOncePerOpenedPlaylist()
     {
-        var services = new ProviderServices(server);
+        using var services = new ProviderServices(server);
         var portal = services.Portal;
         var unbound = new ProviderCredentials(PortalMac: "00:1A:79:00:00:99");
         List<string> notices = [];

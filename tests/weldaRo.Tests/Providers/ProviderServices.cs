@@ -10,10 +10,10 @@ using weldaRo.Tests.Protocols;
 namespace weldaRo.Tests.Providers;
 
 /// <summary>
-/// The provider clients and the resolver registered as App.cs registers them, over in-memory
-/// stores (SqliteStore is not in this branch), with one Xtream and two Stalker profiles saved.
+/// The provider clients and the resolver registered as App.cs registers them, over SqliteStore
+/// and LiveCatalogCache on a temporary file, with one Xtream and two Stalker profiles saved.
 /// </summary>
-internal sealed class ProviderServices
+internal sealed class ProviderServices : IDisposable
 {
     public ProviderServices(ProviderServerFixture server)
     {
@@ -21,13 +21,13 @@ internal sealed class ProviderServices
         var portal = ProviderUrl.ParseStalkerPortal(server.BaseUri.AbsoluteUri + "stalker_portal/c/");
         Stalker = new ProviderProfile(Guid.NewGuid(), "Portal", ProviderKind.Stalker, portal);
         Unbound = Stalker with { Id = Guid.NewGuid() };
-        Stores.SaveAsync(Xtream, XtreamLogin).Wait();
-        Stores.SaveAsync(Stalker, BoundMac).Wait();
-        Stores.SaveAsync(Unbound, new ProviderCredentials(PortalMac: "00:1A:79:00:00:99")).Wait();
+        Stores.Sqlite.SaveAsync(Xtream, XtreamLogin).Wait();
+        Stores.Sqlite.SaveAsync(Stalker, BoundMac).Wait();
+        Stores.Sqlite.SaveAsync(Unbound, new ProviderCredentials(PortalMac: "00:1A:79:00:00:99")).Wait();
 
         var services = new ServiceCollection();
-        services.AddSingleton<IProviderRepository>(Stores);
-        services.AddSingleton<IResumeRepository>(Resume);
+        services.AddSingleton<IProviderRepository>(Stores.Sqlite);
+        services.AddSingleton<IResumeRepository>(Stores.Catalog);
         services.AddHttpClient<XtreamClient>();
         services.AddHttpClient<IPlaybackSourceResolver, PlaybackSourceResolver>();
         services.AddSingleton<IProviderClient>(provider => provider.GetRequiredService<XtreamClient>());
@@ -42,8 +42,8 @@ internal sealed class ProviderServices
     public static ProviderCredentials XtreamLogin { get; } = new("demo", "secret");
     public static ProviderCredentials BoundMac { get; } = new(PortalMac: "00:1A:79:00:00:01");
 
-    public InMemoryStores Stores { get; } = new(new AppSettings());
-    public LastEpisodes Resume { get; } = new();
+    public TempStores Stores { get; } = new();
+    public IResumeRepository Resume => Stores.Catalog;
     public ProviderProfile Xtream { get; }
     public ProviderProfile Stalker { get; }
     public ProviderProfile Unbound { get; }
@@ -51,17 +51,5 @@ internal sealed class ProviderServices
     public IPlaybackSourceResolver Resolver { get; }
     public StalkerPortalClient Portal => (StalkerPortalClient)Clients.Get(ProviderKind.Stalker);
 
-    /// <summary>Keeps last episodes in memory, standing in for SqliteStore; these tests keep no resume points.</summary>
-    internal sealed class LastEpisodes : IResumeRepository
-    {
-        private readonly Dictionary<string, string> _values = [];
-
-        public Task<ResumePoint?> GetAsync(Guid providerId, string itemId, MediaKind kind, CancellationToken cancellationToken = default) => Task.FromResult<ResumePoint?>(null);
-        public Task SaveAsync(Guid providerId, ResumePoint point, CancellationToken cancellationToken = default) => Task.CompletedTask;
-        public Task ClearAsync(Guid providerId, string itemId, MediaKind kind, CancellationToken cancellationToken = default) => Task.CompletedTask;
-        public Task<string?> GetLastEpisodeAsync(Guid providerId, string seriesId, CancellationToken cancellationToken = default) =>
-            Task.FromResult(_values.GetValueOrDefault($"{providerId}/{seriesId}"));
-        public Task SetLastEpisodeAsync(Guid providerId, string seriesId, string episodeId, CancellationToken cancellationToken = default) =>
-            Task.FromResult(_values[$"{providerId}/{seriesId}"] = episodeId);
-    }
+    public void Dispose() => Stores.Dispose();
 }
