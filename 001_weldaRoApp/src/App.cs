@@ -157,6 +157,8 @@ public partial class App : Application
             var mainWindow = _host.Services.GetRequiredService<MainWindow>();
             TraceStartup("Main window resolved");
             MainWindow = mainWindow;
+            // The sign-in entry AutostartService writes asks for a minimised start with this switch.
+            if (e.Args.Contains("--minimized", StringComparer.OrdinalIgnoreCase)) mainWindow.WindowState = WindowState.Minimized;
             mainWindow.Show();
             TraceStartup("Main window shown");
             // The window is shown before initialization so it appears while data is still loading.
