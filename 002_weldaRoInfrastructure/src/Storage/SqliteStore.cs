@@ -107,7 +107,6 @@ public sealed class SqliteStore : IProviderRepository, IPlaylistRepository
     {
         ArgumentNullException.ThrowIfNull(profile);
         ArgumentNullException.ThrowIfNull(credentials);
-        await _vault.SaveAsync(CredentialKey(profile.Id), JsonSerializer.SerializeToUtf8Bytes(credentials), cancellationToken).ConfigureAwait(false);
         await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
         await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
         if (profile.IsActive)
@@ -124,6 +123,8 @@ public sealed class SqliteStore : IProviderRepository, IPlaylistRepository
             ("$epg", profile.EpgUrl), ("$agent", profile.UserAgent), ("$active", profile.IsActive),
             ("$refresh", profile.LastRefreshUtc?.ToUnixTimeMilliseconds()), ("$now", now)).ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        // The secrets are written once the provider row stands, so a failed save leaves none behind.
+        await _vault.SaveAsync(CredentialKey(profile.Id), JsonSerializer.SerializeToUtf8Bytes(credentials), cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
