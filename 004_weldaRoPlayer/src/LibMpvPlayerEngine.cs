@@ -26,6 +26,7 @@ public sealed class LibMpvPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
     private bool _adaptivePlayback = true;
     private AspectMode _aspectMode;
     private int _volume = 80;
+    private SubtitleAppearance? _subtitleAppearance;
 
     public LibMpvPlayerEngine(ILogger<LibMpvPlayerEngine> logger, ILocalPlaybackProxy proxy)
     { _logger = logger; _proxy = proxy; }
@@ -183,7 +184,9 @@ public sealed class LibMpvPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
 
     public Task SetSubtitleAppearanceAsync(SubtitleAppearance appearance, CancellationToken cancellationToken = default)
     {
-        // Apply customization immediately to the embedded/libass subtitle renderer.
+        // Apply customization immediately to the embedded/libass subtitle renderer; it is kept so
+        // setup applies one sent before the first play.
+        _subtitleAppearance = appearance;
         var scale = Math.Clamp(appearance.SizePercent, 60, 180) / 100.0;
         SetProperty("sub-scale", scale.ToString("0.##", CultureInfo.InvariantCulture));
         // mpv has no subtitle opacity of its own; it is the alpha of sub-color (#AARRGGBB), so 50 %
@@ -309,6 +312,7 @@ public sealed class LibMpvPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
             // --wid must be supplied during initialize. Apply only aspect controls at runtime (Fill/Zoom/Original)
             // so audio/subtitle settings can be changed live while playback is running.
             ApplyAspectMode(_aspectMode);
+            if (_subtitleAppearance is not null) _ = SetSubtitleAppearanceAsync(_subtitleAppearance);
             _eventCancellation = new CancellationTokenSource();
             // The loop is started with CancellationToken.None so it always starts and ends only
             // through _eventCancellation, which DisposeAsync cancels.

@@ -228,7 +228,7 @@ public sealed class MainViewModel : ObservableObject
 
     private const double NebulaRailWidth = 92;
 
-    public bool IsCinemaCategoriesOpen { get => _isCinemaCategoriesOpen; private set => Set(ref _isCinemaCategoriesOpen, value); }
+    public bool IsCinemaCategoriesOpen { get => _isCinemaCategoriesOpen; set => Set(ref _isCinemaCategoriesOpen, value); }
     public IEnumerable<Category> CinemaCategories => CurrentPage switch { LiveTvViewModel live => live.Categories, CatalogViewModel catalog => catalog.Categories, _ => new ObservableCollection<Category>() };
     public bool CanOpenCinemaCategories => CurrentPage is LiveTvViewModel or CatalogViewModel;
     public string CinemaCategoriesToolTip => CanOpenCinemaCategories ? $"Browse {CurrentSection} categories" : "Choose Live TV, Movies or Series before opening Categories";
@@ -276,7 +276,7 @@ public sealed class MainViewModel : ObservableObject
         _liveDebug.IsEnabled = settings.LiveDebugEnabled;
         if (settings.LiveDebugEnabled) _liveDebugWindow.Show();
         _activeProvider = await _providers.GetActiveAsync();
-        // The live cache is only active for Network sources and is bound to the active provider.
+        // The live cache is only active for the LiveCache source and is bound to the active provider.
         _liveCache.Configure(settings.M3uSource == M3uSource.LiveCache, _activeProvider?.Id);
         ActiveProviderName = _activeProvider?.Name ?? "No provider";
         // The licence check runs in the background; navigation proceeds with the default state
@@ -336,8 +336,8 @@ public sealed class MainViewModel : ObservableObject
         }
         else if (provider.Kind == ProviderKind.Stalker)
         {
-            // Online Stalker playlists have no cache to load, so the portal session is warmed
-            // instead.
+            // Stalker playlists in Memory mode have no cache to load, so the portal session is
+            // warmed instead.
             StartStalkerWarmup(provider);
         }
     }
@@ -638,7 +638,7 @@ public sealed class MainViewModel : ObservableObject
         // contract: pages whose player is not visible must not keep playing).
         if (parameter is "Live TV" or "Movies" or "Series" or "Settings" or "Activation" or "Multi-screen" or "Downloads")
             await DeactivateCurrentPlaybackAsync();
-        // Section pages are long-lived: in Online and Network mode a section page is a persistent
+        // Section pages are long-lived: in Memory and LiveCache mode a section page is a persistent
         // residence (stopped by deactivation, recreated only when gone).
         var persistentMode = _settings.M3uSource is M3uSource.Memory or M3uSource.LiveCache;
         // A parked section page is shown again instead of rebuilt and told it was loaded, so it
@@ -646,8 +646,8 @@ public sealed class MainViewModel : ObservableObject
         if (persistentMode && parameter is "Live TV" or "Movies" or "Series" or "Settings" &&
             _persistentPages.TryGetValue(PersistentPageKey(section!), out var persistent))
         { NavigateSection(persistent); if (persistent is LiveTvViewModel persistentLive) persistentLive.OnViewLoaded(); else if (persistent is CatalogViewModel persistentCatalog) persistentCatalog.OnViewLoaded(); LogPageSwitch(section!, switchTimer, "persistent page HIT"); return; }
-        // Cached modes show a loading page while a missing section is
-        // fetched; Network mode always loads its VOD sections behind one.
+        // Cached modes (Database and LiveCache) show a loading page while a missing section is
+        // fetched; LiveCache mode always loads its VOD sections behind one.
         var replaceLoadingPage = false;
         if (parameter is "Live TV" or "Movies" or "Series" && _activeProvider is not null)
         {
@@ -664,8 +664,8 @@ public sealed class MainViewModel : ObservableObject
                     MediaKind.Series => status.Series > 0,
                     _ => false
                 };
-                // In Network mode Movies and Series always take the loading page, even with cached
-                // items; && binds tighter than ||, so the Network test applies only to the VOD
+                // In LiveCache mode Movies and Series always take the loading page, even with cached
+                // items; && binds tighter than ||, so the LiveCache test applies only to the VOD
                 // sections.
                 if (!hasSection || settings.M3uSource == M3uSource.LiveCache && parameter is "Movies" or "Series")
                 {
@@ -702,8 +702,8 @@ public sealed class MainViewModel : ObservableObject
                 else
                 {
                     var liveStatus = await _catalog.GetCacheStatusAsync(_activeProvider.Id);
-                    // When the source is not Network, the first clause is always true, so the
-                    // whole test reduces to an empty Live TV cache; in Network mode it is also
+                    // When the source is not LiveCache, the first clause is always true, so the
+                    // whole test reduces to an empty Live TV cache; in LiveCache mode it is also
                     // only the empty-cache case that blocks entry.
                     if ((settings.M3uSource != M3uSource.LiveCache || liveStatus.LiveChannels == 0) && liveStatus.LiveChannels == 0)
                     {
@@ -723,6 +723,7 @@ public sealed class MainViewModel : ObservableObject
                     var page = await CreateLiveTvPageAsync(_activeProvider);
                     RememberPersistentPage("Live TV", page);
                     NavigateSection(page, replaceLoadingPage);
+                    page.OnViewLoaded();
                     break;
                 }
             case "Movies" when _activeProvider is not null:
@@ -959,6 +960,8 @@ public sealed class MainViewModel : ObservableObject
         await _player.SelectAsync(playbackSettings);
         var loadingPage = new PlaybackViewModel(item, _player, playbackSettings, _settingsStore,
             channels, channel => _playbackResolver.ResolveAsync(provider, channel), null, null, null);
+        // The Live TV page leaves here and consumes its hand-off flag, so the player keeps playing.
+        if (CurrentPage is LiveTvViewModel liveTv) await liveTv.OnViewUnloadedAsync();
         Navigate(loadingPage);
         // Reusing the preview only works while the engine is still playing; otherwise the stream
         // is started fresh.
@@ -984,7 +987,7 @@ public sealed class MainViewModel : ObservableObject
         try
         {
             var settings = await _settingsStore.LoadAsync();
-            // Only cached sources (Url and Network) have a catalogue to reload; Online mode
+            // Only cached sources (Database and LiveCache) have a catalogue to reload; Memory mode
             // fetches on demand.
             if (!settings.AutoReloadEnabled || settings.M3uSource is not (M3uSource.Database or M3uSource.LiveCache)) return;
             var now = DateTime.Now;
@@ -1110,7 +1113,8 @@ public sealed class MainViewModel : ObservableObject
         }
         await DeactivateCurrentPlaybackAsync();
         CurrentPage = page;
-        if (page is CatalogViewModel c) c.OnViewLoaded();
+        if (page is LiveTvViewModel live) live.OnViewLoaded();
+        else if (page is CatalogViewModel c) c.OnViewLoaded();
         RaiseNavigationState();
     }
 
@@ -1124,9 +1128,9 @@ public sealed class MainViewModel : ObservableObject
         Interlocked.Increment(ref _navigationVersion);
         await DeactivateCurrentPlaybackAsync();
         ShowDashboard(remember: false);
-        // Only the Cinema layout waits for the catalogue and reloads the dashboard rails here;
-        // because && binds tighter than ||, a Network source passes the test without the layout
-        // and provider checks.
+        // Only the Cinema layout waits for the catalogue and reloads the dashboard rails here, and
+        // only with a provider and a cached source (Database or LiveCache); "is … or …" is one
+        // pattern, so the source test does not bypass the layout and provider checks.
         if (_applicationLayout == ApplicationLayout.Cinema && _activeProvider is not null && _settings.M3uSource is M3uSource.Database or M3uSource.LiveCache)
         {
             await EnsureCatalogAsync(background: false);
@@ -1179,7 +1183,7 @@ public sealed class MainViewModel : ObservableObject
             RaiseNavigationState();
             _ = DropAllPersistentPagesAsync();
         }
-        // Switching to Network mode needs its cache warmed even though the
+        // Switching to LiveCache mode needs its cache warmed even though the
         // preload normally runs after playlist entry.
         if (settings.M3uSource == M3uSource.LiveCache && _activeProvider is not null &&
             CurrentPage is not PlaylistLandingViewModel)
@@ -1196,8 +1200,8 @@ public sealed class MainViewModel : ObservableObject
         {
             _history.Clear(); _sectionHistory.Clear();
             ShowDashboard(remember: false);
-            // Because && binds tighter than ||, a Network source refreshes the home even when the
-            // layout has no discovery home.
+            // A discovery home with a cached source (Database or LiveCache) refreshes; "is … or …"
+            // is one pattern, so a layout without a discovery home never does.
             if (UsesDiscoveryHome && _settings.M3uSource is M3uSource.Database or M3uSource.LiveCache) _ = RefreshCinemaHomeAsync();
         }
     }
@@ -1247,8 +1251,8 @@ public sealed class MainViewModel : ObservableObject
 
     private void RememberPersistentPage(string section, object page)
     {
-        // Network mode parks every section including the dashboard; Online mode parks only the
-        // content sections and Settings; Url and other modes park nothing.
+        // LiveCache mode parks every section including the dashboard; Memory mode parks only the
+        // content sections and Settings; Database mode parks nothing.
         if (_settings.M3uSource == M3uSource.LiveCache ||
             (_settings.M3uSource == M3uSource.Memory && section is "Live TV" or "Movies" or "Series" or "Settings"))
             _persistentPages[PersistentPageKey(section)] = page;

@@ -257,6 +257,11 @@ public sealed class MultiScreenViewModel : ObservableObject, IAsyncDisposable
 
         SelectedChannel = channel;
         IsPickerOpen = false;
+        // Long press mode has no Assign button: the channel plays in the pane that was pressed.
+        if (Mode == MultiScreenMode.LongPress)
+        {
+            _ = AssignSelectedChannelAsync();
+        }
     }
 
     private void ApplyPickerFilter()
@@ -365,6 +370,7 @@ public sealed class MultiScreenViewModel : ObservableObject, IAsyncDisposable
     private int ActiveStreamCount => Panes.Count(pane => pane.HasChannel);
 
     public IReadOnlyList<MultiScreenLayout> Layouts { get; }
+    public MultiScreenMode Mode => _settings.MultiScreenMode;
     public string Status { get => _status; private set => Set(ref _status, value); }
 
     public MultiScreenLayout Layout

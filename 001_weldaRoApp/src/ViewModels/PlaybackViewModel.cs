@@ -107,10 +107,9 @@ public sealed class PlaybackViewModel : ObservableObject
             Interval = TimeSpan.FromSeconds(1)
         };
         _diagnosticsTimer.Tick += DiagnosticsTimerTick;
-        if (ShowBitstreamInfo)
-        {
-            _diagnosticsTimer.Start();
-        }
+        // The tick records position and duration, so it runs whatever the information setting says;
+        // the view shows the information text only when the setting is on.
+        _diagnosticsTimer.Start();
         if (liveChannels is not null)
         {
             foreach (var channel in liveChannels)
