@@ -269,8 +269,9 @@ public partial class App : Application
     };
 
     /// <summary>
-    /// Downloads follow no redirects and keep the body exactly as sent. The connect timeout is
-    /// longer than in the other handlers.
+    /// The handler follows no redirects (the download service follows them, with each host's
+    /// headers) and keeps the body exactly as sent. The connect timeout is longer than in the
+    /// other handlers.
     /// </summary>
     private static HttpMessageHandler CreateDownloadHandler() => new SocketsHttpHandler
     {

@@ -1,7 +1,7 @@
 // Stand-in for a Stalker (Ministra) portal API at /stalker_portal/server/load.php and /portal.php,
 // as StalkerPortalClient calls it: a handshake mints a token for the MAC cookie, get_profile reports
-// whether the MAC is bound, lists are computed from catalog.json and create_link mints a fresh
-// stream link on the shared URL scheme per request.
+// whether the MAC is bound, lists and a channel's short guide are computed from catalog.json and
+// create_link mints a fresh stream link on the shared URL scheme per request.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -93,6 +93,7 @@ public static partial class StalkerApi
                 screenshot_uri = show.Poster is null ? "" : origin + show.Poster,
                 category_id = show.CategoryId
             }), page),
+            "itv/get_short_epg" => Js(ShortEpg(catalog, query["ch_id"].ToString())),
             // An unbound MAC is refused a stream: the link comes back empty.
             "itv/create_link" or "vod/create_link" => Js(new { cmd = bound && StreamPath(catalog, query["type"] == "itv", query["cmd"].ToString(), query["series"].ToString()) is { } path
                 ? $"ffmpeg {origin}{path}?play_token={Convert.ToHexString(RandomNumberGenerator.GetBytes(8))}"
@@ -142,6 +143,26 @@ public static partial class StalkerApi
         logo = channel.Logo is null ? "" : origin + channel.Logo,
         xmltv_id = channel.EpgId
     };
+
+    /// <summary>
+    /// The guide's programmes of one channel, named by its portal id, that have not ended; the
+    /// guide's minutes from now become Unix seconds.
+    /// </summary>
+    private static IEnumerable<object> ShortEpg(Catalog catalog, string channelId)
+    {
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var epgId = catalog.Channels.FirstOrDefault(channel => channel.Id == channelId)?.EpgId;
+        return catalog.Guide
+            .Where(programme => programme.Channel == epgId && programme.StartMinutes + programme.DurationMinutes > 0)
+            .Select(programme => new
+            {
+                ch_id = channelId,
+                name = programme.Title,
+                descr = programme.Description ?? "",
+                start_timestamp = now + programme.StartMinutes * 60,
+                stop_timestamp = now + (programme.StartMinutes + programme.DurationMinutes) * 60
+            });
+    }
 
     /// <summary>A season's media id: the series id followed by the two-digit season number.</summary>
     private static string SeasonId(CatalogSeries show, CatalogSeason season) => $"{show.Id}{season.Number:D2}";

@@ -1,31 +1,36 @@
+using System.Text.Json;
 using System.Xml;
 using weldaRo.Core.Abstractions;
 using weldaRo.Core.Domain;
 using weldaRo.Core.Epg;
+using weldaRo.Protocols.Stalker;
 using weldaRo.Protocols.XmlTv;
 
 namespace weldaRo.Protocols.Epg;
 
 /// <summary>
 /// Reads one XMLTV guide, the provider's or a custom one, once until <see cref="Clear"/>, and
-/// answers each channel from it by the channel's tvg-id. A guide that cannot be read gives no
-/// entries, because missing guide data is normal and never an error.
+/// answers each channel from it by the channel's tvg-id; a Stalker portal is asked for each
+/// channel's guide instead. A guide that cannot be read gives no entries, because missing guide
+/// data is normal and never an error.
 /// </summary>
 public sealed class EpgService : IEpgService
 {
     private readonly HttpClient _http;
     private readonly ISettingsStore _settings;
     private readonly IProviderRepository _providers;
+    private readonly StalkerPortalClient _portal;
     private readonly XmlTvParser _parser = new();
     private readonly Lock _sync = new();
     private Uri? _source;
     private Task<IReadOnlyDictionary<string, IReadOnlyList<EpgEntry>>>? _guide;
 
-    public EpgService(HttpClient httpClient, ISettingsStore settings, IProviderRepository providers)
+    public EpgService(HttpClient httpClient, ISettingsStore settings, IProviderRepository providers, StalkerPortalClient portal)
     {
         _http = httpClient;
         _settings = settings;
         _providers = providers;
+        _portal = portal;
     }
 
     public async Task<IReadOnlyList<EpgEntry>> GetAsync(ProviderProfile provider, MediaItem channel, CancellationToken cancellationToken = default)
@@ -34,7 +39,18 @@ public sealed class EpgService : IEpgService
         ArgumentNullException.ThrowIfNull(channel);
 
         var settings = await _settings.LoadAsync(cancellationToken).ConfigureAwait(false);
-        if (!settings.EnableEpg || string.IsNullOrWhiteSpace(channel.EpgChannelId))
+        if (!settings.EnableEpg)
+        {
+            return [];
+        }
+
+        // A portal knows its channels by their own id; many send no tvg-id at all.
+        if (settings.EpgSource == EpgSource.Provider && provider.Kind == ProviderKind.Stalker)
+        {
+            return await PortalGuideAsync(provider, channel, cancellationToken).ConfigureAwait(false);
+        }
+
+        if (string.IsNullOrWhiteSpace(channel.EpgChannelId))
         {
             return [];
         }
@@ -89,6 +105,19 @@ public sealed class EpgService : IEpgService
             ["username"] = credentials?.Username,
             ["password"] = credentials?.Password
         });
+    }
+
+    private async Task<IReadOnlyList<EpgEntry>> PortalGuideAsync(ProviderProfile provider, MediaItem channel, CancellationToken cancellationToken)
+    {
+        try
+        {
+            var credentials = await _providers.GetCredentialsAsync(provider.Id, cancellationToken).ConfigureAwait(false);
+            return credentials is null ? [] : await _portal.LoadShortEpgAsync(provider, credentials, channel.Id, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is HttpRequestException or JsonException or InvalidOperationException or TaskCanceledException && !cancellationToken.IsCancellationRequested)
+        {
+            return [];
+        }
     }
 
     private static Uri? Absolute(string? value) =>

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using weldaRo.Core.Abstractions;
 using weldaRo.Core.Domain;
+using weldaRo.Core.Epg;
 using weldaRo.Core.Playback;
 using static weldaRo.Protocols.JsonFields;
 
@@ -205,6 +206,23 @@ public sealed class StalkerPortalClient : IProviderClient, IOnDemandCatalogClien
         // Commands carry a player prefix such as "ffmpeg " before the address.
         var link = Text(answer, "cmd")?.Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
         return Uri.TryCreate(link, UriKind.Absolute, out var uri) ? uri : null;
+    }
+
+    /// <summary>
+    /// The portal's guide for one channel, asked by its portal id; the times are Unix seconds.
+    /// </summary>
+    public async Task<IReadOnlyList<EpgEntry>> LoadShortEpgAsync(ProviderProfile profile, ProviderCredentials credentials, string channelId, CancellationToken cancellationToken = default)
+    {
+        var session = await SessionAsync(profile, credentials, fresh: false, cancellationToken).ConfigureAwait(false);
+        var answer = await CallAsync(profile, credentials, session.Token, new() { ["type"] = "itv", ["action"] = "get_short_epg", ["ch_id"] = channelId }, cancellationToken).ConfigureAwait(false);
+        return (answer.ValueKind == JsonValueKind.Array ? answer.EnumerateArray() : [])
+            .Where(entry => Number(entry, "start_timestamp") is not null && Number(entry, "stop_timestamp") is not null)
+            .Select(entry => new EpgEntry(
+                Text(entry, "name") ?? string.Empty,
+                Text(entry, "descr"),
+                DateTimeOffset.FromUnixTimeSeconds((long)Number(entry, "start_timestamp")!),
+                DateTimeOffset.FromUnixTimeSeconds((long)Number(entry, "stop_timestamp")!)))
+            .ToArray();
     }
 
     /// <summary>

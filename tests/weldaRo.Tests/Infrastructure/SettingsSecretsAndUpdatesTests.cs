@@ -43,6 +43,9 @@ public sealed class SettingsSecretsAndUpdatesTests : IDisposable
         var entry = log.Snapshot().Last();
         Assert.Equal("http://host.example/live/[USER]/[PASSWORD]/42.ts?token=[REDACTED]&x=1", entry.Url);
         Assert.Equal("Authorization: Bearer [REDACTED] accepted; Cookie: mac=[REDACTED]; stb_lang=en", entry.Message);
+        log.Write(LiveDebugLevel.Info, "M3U", "LOAD", "Reading http://bob:pw@tv.example/list.m3u", new Uri("http://bob:p%40ss@tv.example/list.m3u"));
+        entry = log.Snapshot().Last();
+        Assert.Equal(("Reading http://[REDACTED]@tv.example/list.m3u", "http://[REDACTED]@tv.example/list.m3u"), (entry.Message, entry.Url));
 
         var text = SecretRedactor.Redact("GET /get.php?username=alice&password=p%40ss&type=m3u failed; body {\"token\": \"xyz\", \"name\": \"News\"} api_key=k1");
         Assert.Equal("GET /get.php?username=[REDACTED]&password=[REDACTED]&type=m3u failed; body {\"token\": \"[REDACTED]\", \"name\": \"News\"} api_key=[REDACTED]", text);

@@ -45,6 +45,16 @@ public sealed class DownloadTests(ProviderServerFixture server) : IDisposable
     }
 
     [Fact]
+    public async Task DownloadFollowsTheProvidersRedirect()
+    {
+        var downloads = await CreateAsync(new AppSettings(), new NetworkCost());
+        var movie = new MediaItem("5003", "Night Shift", MediaKind.Movie, "10", ContainerExtension: "mp4");
+        await downloads.StartAsync(movie, new Uri(server.BaseUri, "redirect/movie/demo/secret/5003.mp4"));
+        await Until(() => _changes.Any(change => change.State is DownloadState.Completed or DownloadState.Failed));
+        Assert.Equal(await server.CreateClient().GetByteArrayAsync("movie/demo/secret/5003.mp4"), await File.ReadAllBytesAsync(Assert.Single(await downloads.ListAsync()).Path));
+    }
+
+    [Fact]
     public async Task MeteredConnectionsAreSkippedWhenAsked()
     {
         var movie = new MediaItem("5003", "Night Shift", MediaKind.Movie, "10", new Uri(server.BaseUri, "movie/demo/secret/5003.mp4"));

@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using weldaRo.Core.Abstractions;
 using weldaRo.Core.Domain;
 using weldaRo.Protocols;
+using weldaRo.Protocols.Epg;
 using weldaRo.Protocols.Playback;
 using weldaRo.Protocols.Stalker;
 using weldaRo.Protocols.Xtream;
@@ -10,7 +11,7 @@ using weldaRo.Tests.Protocols;
 namespace weldaRo.Tests.Providers;
 
 /// <summary>
-/// The provider clients and the resolver registered as App.cs registers them, over SqliteStore
+/// The provider clients, the resolver and the guide registered as App.cs registers them, over SqliteStore
 /// and LiveCatalogCache on a temporary file, with one Xtream and two Stalker profiles saved.
 /// </summary>
 internal sealed class ProviderServices : IDisposable
@@ -28,15 +29,18 @@ internal sealed class ProviderServices : IDisposable
         var services = new ServiceCollection();
         services.AddSingleton<IProviderRepository>(Stores.Sqlite);
         services.AddSingleton<IResumeRepository>(Stores.Catalog);
+        services.AddSingleton<ISettingsStore>(Stores.Settings);
         services.AddHttpClient<XtreamClient>();
         services.AddHttpClient<IPlaybackSourceResolver, PlaybackSourceResolver>();
         services.AddSingleton<IProviderClient>(provider => provider.GetRequiredService<XtreamClient>());
         services.AddSingleton<StalkerPortalClient>();
         services.AddSingleton<IProviderClient>(provider => provider.GetRequiredService<StalkerPortalClient>());
         services.AddSingleton<IProviderClientFactory, ProviderClientFactory>();
+        services.AddHttpClient<IEpgService, EpgService>();
         var built = services.BuildServiceProvider();
         Clients = built.GetRequiredService<IProviderClientFactory>();
         Resolver = built.GetRequiredService<IPlaybackSourceResolver>();
+        Epg = built.GetRequiredService<IEpgService>();
     }
 
     public static ProviderCredentials XtreamLogin { get; } = new("demo", "secret");
@@ -49,6 +53,7 @@ internal sealed class ProviderServices : IDisposable
     public ProviderProfile Unbound { get; }
     public IProviderClientFactory Clients { get; }
     public IPlaybackSourceResolver Resolver { get; }
+    public IEpgService Epg { get; }
     public StalkerPortalClient Portal => (StalkerPortalClient)Clients.Get(ProviderKind.Stalker);
 
     public void Dispose() => Stores.Dispose();
