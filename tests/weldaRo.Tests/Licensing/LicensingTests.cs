@@ -86,6 +86,8 @@ public sealed class LicensingTests(ProviderServerFixture server) : IDisposable
         var client = new LicenseClient(server.CreateClient());
         var login = new ProviderProfile(Guid.NewGuid(), "Typed here", ProviderKind.Xtream, new Uri("http://provider.example/"));
         await store.SaveAsync(login, new ProviderCredentials("bob", "pw"));
+        // A playlist read from a file on this PC is never pushed.
+        await store.SaveAsync(new ProviderProfile(Guid.NewGuid(), "On this PC", ProviderKind.M3U, new Uri(Path.Combine(_folder, "list.m3u"))), new ProviderCredentials());
         var device = NewDevice();
         var state = await client.CheckAsync(device, "1.0.0", "x64");
         var identity = device with { DisplayCode = state.DeviceCode! };
@@ -99,7 +101,7 @@ public sealed class LicensingTests(ProviderServerFixture server) : IDisposable
         Assert.Equal(pushed.PortalId, Assert.Single(after.Playlists!).Id);
         Assert.Equal(0, await sync.PushLocalPlaylistsAsync(client, identity, after));
         Assert.Equal(0, await sync.SyncAsync(after));
-        Assert.Single(await store.GetAllAsync());
+        Assert.Equal(2, (await store.GetAllAsync()).Count);
     }
 
     [Fact]

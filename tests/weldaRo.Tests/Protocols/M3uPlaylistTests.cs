@@ -24,17 +24,23 @@ public sealed class M3uPlaylistTests(ProviderServerFixture server)
                 http://tv.example/film.mkv
                 #EXTINF:-1 group-title="Shows",A Show S01E02
                 http://tv.example/show.mp4
+                #EXTINF:-1 group-title="News",Newsroom S01E01
+                http://tv.example/newsroom.mp4
+                #EXTINF:-1 group-title="Shows",A Show S01E03
+                http://tv.example/show3.mp4
                 """);
             var profile = Profile(new Uri(file));
 
             var test = await _client.TestAsync(profile, new ProviderCredentials());
             Assert.True(test.IsSuccess);
-            Assert.Equal("3 entries · 1 live · 1 movies · 1 series.", test.Message);
+            Assert.Equal("5 entries · 1 live · 1 movies · 3 series.", test.Message);
 
             var catalog = await _client.LoadCatalogAsync(profile, new ProviderCredentials());
             var news = Assert.Single(catalog.Items, item => item.Kind == MediaKind.Live);
             Assert.Equal(("News, Live", "news.example", 7, "http://img.example/news.png"), (news.Name, news.EpgChannelId, news.Number, news.ArtworkUri?.AbsoluteUri));
-            Assert.Equal(["News", "Films", "Shows"], catalog.Categories.Select(category => category.Name));
+            // One category per group and kind, numbered in playlist order.
+            Assert.Equal([("News", MediaKind.Live, 0), ("Films", MediaKind.Movie, 1), ("Shows", MediaKind.Series, 2), ("News", MediaKind.Series, 3)],
+                catalog.Categories.Select(category => (category.Name, category.Kind, category.SortOrder)));
             Assert.Equal("mkv", catalog.Items.Single(item => item.Kind == MediaKind.Movie).ContainerExtension);
         }
         finally
