@@ -108,7 +108,7 @@ public sealed class PlaybackViewModel : ObservableObject
         };
         _diagnosticsTimer.Tick += DiagnosticsTimerTick;
         // The tick records position and duration, so it runs whatever the information setting says;
-        // the view shows the information text only when the setting is on.
+        // only the information text follows the setting.
         _diagnosticsTimer.Start();
         if (liveChannels is not null)
         {
@@ -678,8 +678,8 @@ public sealed class PlaybackViewModel : ObservableObject
         _refreshingDiagnostics = true;
         try
         {
-            var info = await _player.GetBitstreamInfoAsync();
-            BitstreamInfo = info.Summary;
+            // The information is only read while the view shows it; the tick runs for the progress.
+            if (ShowBitstreamInfo) BitstreamInfo = (await _player.GetBitstreamInfoAsync()).Summary;
             var progress = await _player.GetProgressAsync();
             _lastPosition = progress.Position;
             _lastDuration = progress.Duration;
