@@ -144,8 +144,16 @@ public sealed class M3uProviderClient : IProviderClient
 
         var response = await SendAsync(profile, credentials, cancellationToken).ConfigureAwait(false);
         // Throws on a non-success status; the response is then never wrapped in a PlaylistReader,
-        // so it is not disposed by this method.
-        response.EnsureSuccessStatusCode();
+        // so it is disposed here.
+        try
+        {
+            response.EnsureSuccessStatusCode();
+        }
+        catch
+        {
+            response.Dispose();
+            throw;
+        }
         var body = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
 
         // The reader takes ownership of the response so the connection stays open while the body

@@ -38,9 +38,10 @@ public sealed class XmlTvParser
             if (!TryParseDate(reader.GetAttribute("start"), out var start) ||
                 !TryParseDate(reader.GetAttribute("stop"), out var stop))
             {
-                // Skip moves past the whole element, so its title and desc are never read as
-                // separate nodes and the entry is dropped.
-                reader.Skip();
+                // Closing an unread subtree leaves the reader on this programme's end tag, as below,
+                // so its title and desc are never read as separate nodes, the entry is dropped and
+                // the loop's next read reaches a programme that follows at once.
+                reader.ReadSubtree().Dispose();
                 continue;
             }
 
@@ -52,15 +53,16 @@ public sealed class XmlTvParser
             var title = "Untitled";
             string? description = null;
 
-            while (await subtree.ReadAsync().ConfigureAwait(false))
+            // Reading an element's content already moves to the next node, so only other nodes
+            // call ReadAsync; a desc right after its title is then not skipped.
+            while (!subtree.EOF)
             {
-                if (subtree.NodeType != XmlNodeType.Element)
-                    continue;
-
-                if (subtree.Name == "title")
+                if (subtree.NodeType == XmlNodeType.Element && subtree.Name == "title")
                     title = await subtree.ReadElementContentAsStringAsync().ConfigureAwait(false);
-                else if (subtree.Name == "desc")
+                else if (subtree.NodeType == XmlNodeType.Element && subtree.Name == "desc")
                     description = await subtree.ReadElementContentAsStringAsync().ConfigureAwait(false);
+                else
+                    await subtree.ReadAsync().ConfigureAwait(false);
             }
 
             yield return new Programme(channelId, title, start, stop, description);

@@ -2,6 +2,7 @@ using weldaRo.Core.Domain;
 using weldaRo.Core.Epg;
 using weldaRo.Protocols.Epg;
 using weldaRo.Protocols.Stalker;
+using weldaRo.Protocols.XmlTv;
 using weldaRo.Tests.Providers;
 
 namespace weldaRo.Tests.Protocols;
@@ -33,6 +34,17 @@ public sealed class EpgServiceTests(ProviderServerFixture server)
         var news = channels.Single(channel => channel.Id == "101") with { EpgChannelId = null };
         var guide = EpgGuide.ResolveNowNext(await services.Epg.GetAsync(services.Stalker, news), DateTimeOffset.UtcNow);
         Assert.Equal(("Morning Bulletin", "Headlines from around the world.", "Business Hour"), (guide.Now?.Title, guide.Now?.Description, guide.Next?.Title));
+    }
+
+    [Fact]
+    public async Task CompactGuideKeepsTheDescriptionThatFollowsTheTitle()
+    {
+        var xml = "<tv><programme start=\"20260101060000 +0000\" stop=\"20260101070000 +0000\" channel=\"news\"><title>Morning Bulletin</title><desc>Headlines.</desc></programme></tv>";
+        var programmes = new List<Programme>();
+        await foreach (var programme in new XmlTvParser().ParseAsync(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml))))
+            programmes.Add(programme);
+
+        Assert.Equal(("Morning Bulletin", "Headlines."), (programmes.Single().Title, programmes.Single().Description));
     }
 
     [Fact]
