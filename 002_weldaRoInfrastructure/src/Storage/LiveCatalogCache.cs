@@ -187,8 +187,11 @@ public sealed class LiveCatalogCache : ICatalogRepository, IResumeRepository, IL
             // A complete provider-wide catalogue already contains every category subset.
             // Slice it immediately instead of waiting for another SQLite category query.
             var slicedItems = sourceEntry.Value.Where(item => item.CategoryId == categoryId).ToArray();
-            _items[key] = new CacheEntry<IReadOnlyList<MediaItem>>(
-                slicedItems, sourceEntry.StoredAtUtc, sourceEntry.GlobalVersion, sourceEntry.ProviderVersion);
+            // Same rule as LoadItemsAsync: a slice of a source invalidated since it was read is
+            // returned but never stored.
+            if (VersionMatches(providerId, (sourceEntry.GlobalVersion, sourceEntry.ProviderVersion)))
+                _items[key] = new CacheEntry<IReadOnlyList<MediaItem>>(
+                    slicedItems, sourceEntry.StoredAtUtc, sourceEntry.GlobalVersion, sourceEntry.ProviderVersion);
             Hit(key.LogKey, slicedItems.Length);
             return slicedItems;
         }
@@ -402,7 +405,9 @@ public sealed class LiveCatalogCache : ICatalogRepository, IResumeRepository, IL
     private void UpdateCachedItems(Guid providerId, Func<MediaItem, bool> matches, Func<MediaItem, MediaItem> update)
     {
         // ToArray takes a snapshot so entries can be replaced while the loop runs. An entry is
-        // only rewritten when at least one item matched.
+        // only rewritten when at least one item matched, and only while it is still the one in the
+        // snapshot, so an entry invalidated or reloaded meanwhile is not brought back. It keeps its
+        // timestamp, so a stale list still refreshes from the database.
         foreach (var pair in _items.Where(pair => pair.Key.ProviderId == providerId).ToArray())
         {
             var changed = false;
@@ -413,11 +418,11 @@ public sealed class LiveCatalogCache : ICatalogRepository, IResumeRepository, IL
                 return update(item);
             }).ToArray();
             if (changed)
-                _items[pair.Key] = pair.Value with { Value = values, StoredAtUtc = DateTimeOffset.UtcNow };
+                _items.TryUpdate(pair.Key, pair.Value with { Value = values }, pair.Value);
         }
 
         foreach (var pair in _warmPreviews.Where(pair => pair.Key.StartsWith(providerId.ToString("D"), StringComparison.Ordinal)).ToArray())
-            _warmPreviews[pair.Key] = pair.Value.Select(item => matches(item) ? update(item) : item).ToArray();
+            _warmPreviews.TryUpdate(pair.Key, pair.Value.Select(item => matches(item) ? update(item) : item).ToArray(), pair.Value);
     }
 
     private (long GlobalVersion, long ProviderVersion) CaptureVersion(Guid providerId)
