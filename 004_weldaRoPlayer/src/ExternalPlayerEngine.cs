@@ -165,10 +165,11 @@ public sealed class ExternalPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
                 {
                     await process.WaitForExitAsync(timeout.Token).ConfigureAwait(false);
                 }
-                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+                catch (OperationCanceledException)
                 {
                     // Kills the whole tree because some players hand playback to child processes
-                    // that would otherwise outlive the stop.
+                    // that would otherwise outlive the stop. A caller's cancellation ends the wait
+                    // the same way, so the player is never left running untracked.
                     process.Kill(entireProcessTree: true);
                     await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
                 }

@@ -254,9 +254,10 @@ public sealed class LibMpvPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
 
     private async Task EnsureInitializedAsync(CancellationToken cancellationToken)
     {
-        // Fast path without the gate; the check is repeated under the gate so two concurrent first
-        // plays create only one context.
-        if (_mpv != nint.Zero) return;
+        // Fast path without the gate; the event loop starts only after mpv_initialize succeeds, so
+        // a play that overlaps a first play still configuring the context waits at the gate. The
+        // check is repeated under the gate so two concurrent first plays create only one context.
+        if (_mpv != nint.Zero && _eventLoop is not null) return;
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
@@ -308,7 +309,13 @@ public sealed class LibMpvPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
             // Every SetOption above must come before this call; afterwards options can only change
             // through properties.
             var initResult = MpvNative.mpv_initialize(_mpv);
-            if (initResult < 0) throw new InvalidOperationException($"libmpv initialization failed ({initResult}).");
+            if (initResult < 0)
+            {
+                // The failed context is destroyed, so the next play creates a new one.
+                MpvNative.mpv_terminate_destroy(_mpv);
+                _mpv = nint.Zero;
+                throw new InvalidOperationException($"libmpv initialization failed ({initResult}).");
+            }
             // --wid must be supplied during initialize. Apply only aspect controls at runtime (Fill/Zoom/Original)
             // so audio/subtitle settings can be changed live while playback is running.
             ApplyAspectMode(_aspectMode);
