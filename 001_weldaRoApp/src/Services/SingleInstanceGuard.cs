@@ -15,6 +15,7 @@ public sealed class SingleInstanceGuard : IDisposable
     private readonly Mutex? _mutex;
     private readonly EventWaitHandle? _activate;
     private readonly CancellationTokenSource? _listening;
+    private Thread? _listener;
     private bool _disposed;
 
     private SingleInstanceGuard(Mutex? mutex, EventWaitHandle? activate, CancellationTokenSource? listening)
@@ -82,7 +83,7 @@ public sealed class SingleInstanceGuard : IDisposable
 
     private void ListenForActivation(Action activateExisting, CancellationToken cancellationToken)
     {
-        var thread = new Thread(() =>
+        var thread = _listener = new Thread(() =>
         {
             // Slot 0 is the activate event and slot 1 is cancellation, so any index other than 0
             // ends the loop.
@@ -122,9 +123,10 @@ public sealed class SingleInstanceGuard : IDisposable
         }
 
         _disposed = true;
-        // Cancels first so the listener thread wakes and exits before the handles it waits on are
-        // disposed.
+        // Cancels first and waits for the listener thread to exit, so the handles it waits on are
+        // disposed only after it has stopped using them.
         _listening?.Cancel();
+        _listener?.Join();
         if (_mutex is not null)
         {
             try

@@ -380,8 +380,9 @@ public sealed class CatalogViewModel : ObservableObject, IHasCategoryAccess
             var first = Categories.FirstOrDefault(category => !category.Id.StartsWith("__", StringComparison.Ordinal));
             if (first is null)
             {
-                Status = "The provider returned no visible categories for this section.";
+                // Selecting first, since the setter writes its own prompt over the status.
                 SelectedCategory = Categories.FirstOrDefault();
+                Status = "The provider returned no visible categories for this section.";
                 return;
             }
             Status = $"{categories.Count:N0} categories available. Loading {first.Name}…";
@@ -444,7 +445,9 @@ public sealed class CatalogViewModel : ObservableObject, IHasCategoryAccess
             Status = $"{items.Count:N0} items in {category.Name} · network fetch {stopwatch.ElapsedMilliseconds:N0} ms";
             _liveDebug?.Write(LiveDebugLevel.Info, "CATALOG", "NETWORK_CATEGORY", $"{Title}: {category.Name} returned {items.Count:N0} items in {stopwatch.ElapsedMilliseconds:N0} ms.");
         }
-        catch (OperationCanceledException) { }
+        // Only this load's own cancellation is quiet; a timeout is reported like any failure, so
+        // the fetching status does not stay.
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { }
         catch (Exception exception)
         {
             // A failure from a superseded load or after disposal is ignored so it cannot overwrite
@@ -685,6 +688,10 @@ public sealed class CatalogViewModel : ObservableObject, IHasCategoryAccess
         await _catalog.SetFavoriteAsync(_provider.Id, updated.Id, updated.IsFavorite);
         _allItems = _allItems.Select(item => item.Id == updated.Id ? updated : item).ToArray();
         ApplyFilter();
+        // Refiltering restarts at the first page, so paged browsing turns back to the page that
+        // holds the title.
+        var position = _filteredItems.ToList().FindIndex(item => item.Id == updated.Id);
+        if (IsPaged && position >= PageSize) ChangePage(position / PageSize);
         // Refiltering rebuilds the tiles, so the selection is restored by id; an item that left
         // the view, e.g. unfavourited inside Favorites, falls back to the first tile.
         SelectedTile = Items.FirstOrDefault(tile => tile.Item.Id == updated.Id) ?? Items.FirstOrDefault();

@@ -28,12 +28,14 @@ public sealed class LiveDebugViewModel : ObservableObject, IDisposable
         CopyAllCommand = new RelayCommand(_ => CopyAll(), _ => Entries.Count > 0);
         PauseCommand = new RelayCommand(_ => TogglePause());
 
+        // Subscribed before the seed, so an entry recorded in between is delivered; the queued add
+        // skips one that the snapshot already holds.
+        _debug.EntryAdded += EntryAdded;
+        _debug.Cleared += Cleared;
+
         // Seed with the current snapshot so the panel is populated even if opened after startup traffic.
         foreach (var entry in debug.Snapshot())
             Entries.Add(entry);
-
-        _debug.EntryAdded += EntryAdded;
-        _debug.Cleared += Cleared;
     }
 
     public ObservableCollection<LiveDebugEntry> Entries { get; } = new();
@@ -104,6 +106,10 @@ public sealed class LiveDebugViewModel : ObservableObject, IDisposable
             return;
         Dispatch(() =>
         {
+            // An add queued before a Reload or the seed finds its entry already there from the
+            // snapshot, and is not listed twice.
+            if (Entries.Any(existing => ReferenceEquals(existing, entry)))
+                return;
             Entries.Add(entry);
             // Bound memory for a long-lived panel.
             while (Entries.Count > 2_000)

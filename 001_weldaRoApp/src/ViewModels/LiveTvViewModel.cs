@@ -346,6 +346,9 @@ public sealed class LiveTvViewModel : ObservableObject,IHasCategoryAccess
    var visible=Channels.ToArray();
    var index=Array.FindIndex(visible,item=>item.Id==viewed.Id);
    if(index>=0){visible[index]=viewed;Channels=visible;}
+   // A newer selection or a stop cancels this preview while the write runs; the selection, guide
+   // and playing flag then stay theirs.
+   cancellationToken.ThrowIfCancellationRequested();
    // The backing field is set directly so the setter does not start another preview and another
    // recently-viewed write in a loop.
    _selectedChannel=viewed;Raise(nameof(SelectedChannel));NowPlaying=viewed.Name;

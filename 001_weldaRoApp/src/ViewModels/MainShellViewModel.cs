@@ -145,11 +145,12 @@ public sealed class DownloadsViewModel : ObservableObject, IDisposable
             var row = Rows.FirstOrDefault(candidate => string.Equals(candidate.Key, item.Key, StringComparison.OrdinalIgnoreCase));
             // Terminal states rebuild the list instead of patching a row, because a completed
             // download becomes a file row and a failed or cancelled one leaves the active list.
+            // The message is set after the refresh, which clears the status while rows remain.
             if (item.State is DownloadState.Completed or DownloadState.Failed or DownloadState.Cancelled)
             {
+                await RefreshAsync();
                 if (item.State == DownloadState.Failed) Status = $"{item.Title}: {item.Error}";
                 else if (item.State == DownloadState.Completed) Status = $"{item.Title} saved to {Folder}.";
-                await RefreshAsync();
                 return;
             }
             // An unknown key is a newly started download; it goes to the top, above the finished
@@ -173,8 +174,8 @@ public sealed class DownloadsViewModel : ObservableObject, IDisposable
         if (MessageBox.Show("Delete the downloaded file for " + row.Title + "?", "Delete download",
             MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
         var deleted = await _downloads.DeleteAsync(row.Key);
-        Status = deleted ? row.Title + " deleted." : row.Title + " could not be deleted.";
         await RefreshAsync();
+        Status = deleted ? row.Title + " deleted." : row.Title + " could not be deleted.";
     }
     private async Task PlayAsync(DownloadRowViewModel? row)
     {

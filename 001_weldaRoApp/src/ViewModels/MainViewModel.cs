@@ -717,10 +717,12 @@ public sealed class MainViewModel : ObservableObject
             case "Live TV" when _activeProvider is not null:
                 {
                     // Live TV checks the navigation version before building its page, so a
-                    // superseded click never constructs one; Movies and Series build first and
-                    // dispose the page afterwards if a newer navigation won.
+                    // superseded click never constructs one, and again after, since a newer
+                    // navigation can win while the page is built; Movies and Series build first
+                    // and dispose the page afterwards if a newer navigation won.
                     if (navigationVersion != Volatile.Read(ref _navigationVersion)) break;
                     var page = await CreateLiveTvPageAsync(_activeProvider);
+                    if (navigationVersion != Volatile.Read(ref _navigationVersion)) { await page.DisposeAsync(); break; }
                     RememberPersistentPage("Live TV", page);
                     NavigateSection(page, replaceLoadingPage);
                     page.OnViewLoaded();
@@ -971,10 +973,11 @@ public sealed class MainViewModel : ObservableObject
 
     private void ShowDashboard(bool remember = true)
     {
-        if (_settings.M3uSource == M3uSource.LiveCache && _persistentPages.TryGetValue(PersistentPageKey("Dashboard"), out var persistent)) { NavigateSection(persistent); return; }
+        // Without remember the departing page is not kept for Back, as a replaced loading page is not.
+        if (_settings.M3uSource == M3uSource.LiveCache && _persistentPages.TryGetValue(PersistentPageKey("Dashboard"), out var persistent)) { NavigateSection(persistent, !remember); return; }
         var page = new DashboardViewModel(_themeService, NavigateCommand, _reload, () => _activeProvider, CatalogReloadedAsync, _applicationLayout, _catalog, _activeProvider, _settings, PlayCinemaItemAsync, OpenCinemaItemAsync, _tmdb);
         RememberPersistentPage("Dashboard", page);
-        NavigateSection(page);
+        NavigateSection(page, !remember);
     }
 
     /// <summary>
@@ -1264,8 +1267,9 @@ public sealed class MainViewModel : ObservableObject
     private async Task DropPersistentContentPagesAsync()
     {
         // Only catalogue-based pages are dropped after a reload; Settings and the dashboard stay
-        // parked. The list is copied first so the dictionary can be changed in the loop.
-        var stale = _persistentPages.Where(pair => pair.Value is LiveTvViewModel or CatalogViewModel).ToArray();
+        // parked, and so does the page on screen, which a scheduled reload must not dispose while
+        // it is shown. The list is copied first so the dictionary can be changed in the loop.
+        var stale = _persistentPages.Where(pair => pair.Value is LiveTvViewModel or CatalogViewModel && !ReferenceEquals(pair.Value, CurrentPage)).ToArray();
         foreach (var pair in stale)
         {
             _persistentPages.Remove(pair.Key);

@@ -58,6 +58,7 @@ public sealed class MultiScreenPaneViewModel : ObservableObject, IAsyncDisposabl
     {
         // Channel is set before playback starts so the title shows at once. This also makes a
         // failure during opening count as an unexpected end in OnEngineState.
+        var previous = Channel;
         Channel = channel;
         Status = "Opening...";
         Raise(nameof(HasChannel));
@@ -70,12 +71,20 @@ public sealed class MultiScreenPaneViewModel : ObservableObject, IAsyncDisposabl
         }
         catch (Exception exception)
         {
+            // A stream that never opened gives the pane back what it held and tells the parent, so
+            // it is neither reported playing nor counted toward the stream limit.
+            Channel = previous;
+            Raise(nameof(HasChannel));
             Status = exception.Message;
+            throw;
         }
     }
 
     public async Task ClearAsync()
     {
+        // The channel goes first, so a Stopped state that the stop queues finds the pane empty.
+        Channel = null;
+        Raise(nameof(HasChannel));
         try
         {
             await _engine.StopAsync();
@@ -85,8 +94,6 @@ public sealed class MultiScreenPaneViewModel : ObservableObject, IAsyncDisposabl
             // The pane is leaving either way.
         }
 
-        Channel = null;
-        Raise(nameof(HasChannel));
         Status = "Empty";
     }
 
@@ -408,7 +415,9 @@ public sealed class MultiScreenViewModel : ObservableObject, IAsyncDisposable
     private async Task ChangeLayoutAsync(MultiScreenLayout layout)
     {
         _settings = _settings with { MultiScreenLayout = layout };
-        await _settingsStore.SaveAsync(_settings);
+        // A failed save is shown, and the panes still follow the chosen layout.
+        try { await _settingsStore.SaveAsync(_settings); }
+        catch (Exception exception) { Status = "The layout could not be saved: " + exception.Message; }
         Raise(nameof(Layout));
         await ApplyLayoutAsync(layout);
     }

@@ -57,11 +57,12 @@ public sealed partial class ProviderSetupViewModel : ObservableObject
         _serverUrl = editing.Endpoint.ToString();
         _epgUrl = editing.EpgUrl ?? string.Empty;
         _userAgent = editing.UserAgent ?? string.Empty;
-        // Signature is not restored here, so an edited profile starts with it empty.
+        // The signature is restored with the rest, so saving without retyping it keeps the stored one.
         if (editingCredentials is { } c)
         {
             _username = c.Username ?? string.Empty; _password = c.Password ?? string.Empty; _portalMac = c.PortalMac ?? string.Empty;
             _serial = c.SerialNumber ?? string.Empty; _deviceId = c.DeviceId ?? string.Empty; _deviceId2 = c.DeviceId2 ?? string.Empty;
+            _signature = c.Signature ?? string.Empty;
         }
         _status = $"Editing {editing.Name}. Saving re-authenticates and reloads its catalog.";
     }

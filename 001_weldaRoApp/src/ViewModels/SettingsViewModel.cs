@@ -681,8 +681,15 @@ public sealed class SettingsViewModel : ObservableObject
         // The list is cleared first, so a null provider leaves it empty rather than showing
         // another provider's order.
         OrderedCategories.Clear();
-        if (SelectedProvider is null) { return; }
-        foreach (Category category in await _catalog.GetCategoriesAsync(SelectedProvider.Id, OrderKind))
+        if (SelectedProvider is not { } provider) { return; }
+        MediaKind kind = OrderKind;
+        IReadOnlyList<Category> categories = await _catalog.GetCategoriesAsync(provider.Id, kind);
+        // Loads overlap when the provider or kind changes again before a fetch ends. Only a load
+        // for the current provider and kind fills the list, and it clears it again first, so no
+        // category is listed twice or under another kind.
+        if (provider != SelectedProvider || kind != OrderKind) { return; }
+        OrderedCategories.Clear();
+        foreach (Category category in categories)
         { OrderedCategories.Add(category); }
         // The first category is selected again after each load, or null when the kind has none.
         // That refreshes the move commands through the SelectedOrderCategory setter.
