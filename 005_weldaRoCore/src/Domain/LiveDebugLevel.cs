@@ -1,13 +1,11 @@
 namespace weldaRo.Core.Domain;
 
 /// <summary>
-/// Log severity levels.
+/// Log severity levels. Levels ascend by severity, so a numeric threshold comparison filters lower
+/// levels.
 /// </summary>
 public enum LiveDebugLevel
 {
-    /// <summary>
-    /// Levels ascend by severity, so a numeric threshold comparison filters lower levels.
-    /// </summary>
     Trace = 0,
     Info = 1,
     Warning = 2,

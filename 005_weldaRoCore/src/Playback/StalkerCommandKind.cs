@@ -1,13 +1,11 @@
 namespace weldaRo.Core.Playback;
 
 /// <summary>
-/// Portal commands are either live or VOD.
+/// Portal commands are either live or VOD. Members have no explicit values, so their order defines
+/// their numbers.
 /// </summary>
 public enum StalkerCommandKind
 {
-    /// <summary>
-    /// Members have no explicit values, so their order defines their numbers.
-    /// </summary>
     Live,
     Vod
 }

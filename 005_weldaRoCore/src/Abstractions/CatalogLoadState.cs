@@ -11,8 +11,3 @@ public enum CatalogLoadState
     Failed,
     Stale
 }
-
-public interface IProviderClientFactory
-{
-    IProviderClient Get(Domain.ProviderKind kind);
-}

@@ -1,0 +1,6 @@
+namespace weldaRo.Core.Abstractions;
+
+public interface IProviderClientFactory
+{
+    IProviderClient Get(Domain.ProviderKind kind);
+}
