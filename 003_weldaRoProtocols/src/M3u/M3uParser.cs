@@ -134,7 +134,7 @@ public sealed partial class M3uParser
 
     private static M3uEntry ToEntry(string info, Uri stream)
     {
-        // The display name follows the last comma that is not inside a quoted attribute value.
+        // The display name follows the first comma that is not inside a quoted attribute value.
         var attributes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (Match match in Attribute().Matches(info))
         {
@@ -156,14 +156,14 @@ public sealed partial class M3uParser
 
         return new M3uEntry(
             name,
-            Blank(attributes.GetValueOrDefault("group-title")),
-            Blank(attributes.GetValueOrDefault("tvg-logo")),
-            Blank(attributes.GetValueOrDefault("tvg-id")),
+            NullIfBlank(attributes.GetValueOrDefault("group-title")),
+            NullIfBlank(attributes.GetValueOrDefault("tvg-logo")),
+            NullIfBlank(attributes.GetValueOrDefault("tvg-id")),
             number,
             stream);
     }
 
-    private static string? Blank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
+    private static string? NullIfBlank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
 
     private static string ItemId(Uri stream) =>
         Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(stream.AbsoluteUri)))[..16];

@@ -32,33 +32,33 @@ public sealed class M3uProviderClient : IProviderClient
             var file = new FileInfo(profile.Endpoint.LocalPath);
             if (!file.Exists)
             {
-                return new(false, $"No playlist file at {file.FullName}.", null, null);
+                return new(false, $"No playlist file at {file.FullName}.");
             }
 
             if (file.Length == 0)
             {
-                return new(false, "That playlist file is empty.", null, null);
+                return new(false, "That playlist file is empty.");
             }
 
             // Files over 256 MB are refused before any parsing; for example a 300 MB file reports
             // "300 MB" because the division truncates.
             if (file.Length > MaxLocalBytes)
             {
-                return new(false, $"That file is {file.Length / 1024 / 1024} MB, which is too large to be a playlist.", null, null);
+                return new(false, $"That file is {file.Length / 1024 / 1024} MB, which is too large to be a playlist.");
             }
 
             var counted = await CountAsync(profile, cancellationToken).ConfigureAwait(false);
             var total = counted.Live + counted.Movies + counted.Series;
             if (total == 0)
             {
-                return new(false, "That file has no playable entries — is it an M3U playlist?", null, null);
+                return new(false, "That file has no playable entries — is it an M3U playlist?");
             }
 
             var detail = counted.Sampled
                 ? $"Looks good — {total:N0}+ entries so far ({counted.Live:N0} live · {counted.Movies:N0} movies · {counted.Series:N0} series). The rest is read when you save."
                 : $"{total:N0} entries · {counted.Live:N0} live · {counted.Movies:N0} movies · {counted.Series:N0} series.";
 
-            return new(true, detail, null, null);
+            return new(true, detail);
         }
 
         // Only the headers are awaited here, so success means the server answered, not that the
@@ -66,8 +66,8 @@ public sealed class M3uProviderClient : IProviderClient
         // when the server omits it.
         using var response = await SendAsync(profile, credentials, cancellationToken).ConfigureAwait(false);
         return response.IsSuccessStatusCode
-            ? new(true, $"Playlist is available ({response.Content.Headers.ContentLength?.ToString() ?? "unknown"} bytes).", null, null)
-            : new(false, $"Playlist returned HTTP {(int)response.StatusCode}.", null, null);
+            ? new(true, $"Playlist is available ({response.Content.Headers.ContentLength?.ToString() ?? "unknown"} bytes).")
+            : new(false, $"Playlist returned HTTP {(int)response.StatusCode}.");
     }
 
     public async Task<CatalogSnapshot> LoadCatalogAsync(
@@ -90,7 +90,7 @@ public sealed class M3uProviderClient : IProviderClient
         // when saving: once here for the sample, once in LoadCatalogAsync.
         using var reader = await OpenAsync(
             profile,
-            new ProviderCredentials(null, null, null, null, null, null, null),
+            new ProviderCredentials(),
             cancellationToken).ConfigureAwait(false);
 
         var live = 0;
