@@ -112,7 +112,7 @@ public sealed class LiveCatalogCache : ICatalogRepository, IResumeRepository, IL
             await WarmPreviewAsync(providerId, kind, null, true, false, 80, "favorites", cancellationToken).ConfigureAwait(false);
             await WarmPreviewAsync(providerId, kind, null, false, true, 80, "recent", cancellationToken).ConfigureAwait(false);
         }
-        // Broaden warming in small chunks so the Tizen Live list thread remains responsive.
+        // Broaden warming in small chunks so the Live list remains responsive.
         for (var index = 0; index < kinds.Length; index++)
         {
             // Skip(1) leaves out the first visible category, which the loop above already warmed
