@@ -1,4 +1,4 @@
-// Stand-in for DpapiCredentialVault (002_weldaRoInfrastructure), which needs Windows DPAPI: it keeps
+// Stand-in for DpapiCredentialVault (weldaRo.Infrastructure), which needs Windows DPAPI: it keeps
 // each secret in memory under its key, so SqliteStore can be tested on Linux.
 using System.Collections.Concurrent;
 using weldaRo.Core.Abstractions;
