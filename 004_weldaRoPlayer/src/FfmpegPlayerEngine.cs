@@ -160,18 +160,18 @@ public sealed class FfmpegPlayerEngine:IMediaPlayerEngine
 	}
 	public Task<PlaybackBitstreamInfo> GetBitstreamInfoAsync(CancellationToken cancellationToken=default)
 	{
-		var v=_player.Video;
-		var a=_player.Audio;
-		// Sample rate is shown in kHz, so 48000 becomes "48 kHz"; a zero width, rate or bitrate
-		// shows "Unknown".
+		var video=_player.Video;
+		var audio=_player.Audio;
+		// Sample rate is shown in kHz, so 48000 becomes "48 kHz"; a zero width, rate or source
+		// bitrate shows "Unknown".
 		return Task.FromResult(new PlaybackBitstreamInfo(
-			$"FFmpeg · D3D11{(v.VideoAcceleration?"VA":" software")}",
-			v.Codec??"Unknown",a.Codec??"Unknown",
-			v.Width>0?$"{v.Width}×{v.Height}":"Unknown",
-			v.FPS>0?$"{v.FPS:0.##} fps":"Unknown",
-			v.BitRate>0?$"{v.BitRate:0} kb/s":"Unknown",
+			$"FFmpeg · D3D11{(video.VideoAcceleration?"VA":" software")}",
+			video.Codec??"Unknown",audio.Codec??"Unknown",
+			video.Width>0?$"{video.Width}×{video.Height}":"Unknown",
+			video.FPS>0?$"{video.FPS:0.##} fps":"Unknown",
+			video.BitRate>0?$"{video.BitRate:0} kb/s":"Unknown",
 			_player.BitRate>0?$"{_player.BitRate:0} kb/s":"Waiting",
-			a.SampleRate>0?$"{a.SampleRate/1000.0:0.#} kHz · {a.Channels} ch":"Unknown"));
+			audio.SampleRate>0?$"{audio.SampleRate/1000.0:0.#} kHz · {audio.Channels} ch":"Unknown"));
 	}
 	public Task<PlaybackProgress> GetProgressAsync(CancellationToken cancellationToken=default)
 		=>Task.FromResult(new PlaybackProgress(

@@ -56,9 +56,9 @@ public sealed class LibMpvPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
 
     public async Task PlayAsync(Uri source, bool isLive, CancellationToken cancellationToken = default)
     {
-        // Route through the local HTTP/2 proxy for upstream pooling instead of giving libmpv a raw provider URL.
+        // Route through the local playback proxy for upstream pooling instead of giving libmpv a raw provider URL.
         // Do NOT announce Opening yet — resolving the proxy (session/login) is slow and, if it throws,
-        // nothing would have moved us to Retryable, leaving the UI stuck on "Opening stream…".
+        // no later state would follow Opening, leaving the UI stuck on it.
         var localSource = await _proxy.CreatePlaybackUriAsync(source, isLive, cancellationToken).ConfigureAwait(false);
         // Runs only after the proxy URI is resolved, so a failing proxy call never creates an mpv
         // context or a window handle.
@@ -442,12 +442,12 @@ public sealed class LibMpvPlayerEngine : IMediaPlayerEngine, IAsyncDisposable
         StateChanged?.Invoke(this, new PlayerStateChangedEventArgs(state, error));
     }
 
+    /// <summary>
+    /// These values must match libmpv's event id numbers; a wrong value silently routes or drops
+    /// events.
+    /// </summary>
     private enum MpvEventId
     {
-        /// <summary>
-        /// These values must match libmpv's event id numbers; a wrong value silently routes or
-        /// drops events.
-        /// </summary>
         StartFile = 6,
         EndFile = 7,
         FileLoaded = 8,
