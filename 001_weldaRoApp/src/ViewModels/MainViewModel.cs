@@ -63,13 +63,7 @@ public sealed class MainViewModel : ObservableObject
     private string _activeProviderName = "No provider";
     private string _licenseLabel = "License unknown";
     private string _searchText = string.Empty;
-    private AppSettings _settings = new AppSettings(
-        "Nebula", ApplicationLayout.Nebula, default, default, default, default, M3uSource.Memory, default, default,
-        true, 1500, 750, 300, false,
-        ReloadDays.Monday | ReloadDays.Tuesday | ReloadDays.Wednesday | ReloadDays.Thursday | ReloadDays.Friday | ReloadDays.Saturday | ReloadDays.Sunday,
-        4, 0, null, 3, true, false, true, default, null, true, 0.8, true, 100, 100, "White", false, null, null,
-        default, 0, false, false, default, true, default, default, false, true, true, true, false, true,
-        default, true, 3, false, false, null, "{url}", default);
+    private AppSettings _settings = new AppSettings();
     private LicenseState _license = new LicenseState(default, DateTimeOffset.MinValue, null, null, null, null, true, null, false, null);
     private bool _isNoticeVisible;
     private string _noticeTitle = string.Empty;
@@ -160,11 +154,11 @@ public sealed class MainViewModel : ObservableObject
         ToggleCinemaCategoriesCommand = new RelayCommand(_ => IsCinemaCategoriesOpen = !IsCinemaCategoriesOpen);
         DismissNoticeCommand = new RelayCommand(_ => IsNoticeVisible = false);
         // Scheduled catalogue reload check; cheap until work is due.
-        var catchupTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
+        var autoReloadTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
         // The tick handler catches its own exceptions, so a failing reload never reaches the
         // dispatcher.
-        catchupTimer.Tick += async (_, _) => await AutoReloadTickAsync();
-        catchupTimer.Start();
+        autoReloadTimer.Tick += async (_, _) => await AutoReloadTickAsync();
+        autoReloadTimer.Start();
         // The Stalker client raises this event when a portal reports that the
         // playlist's MAC address is not bound to an account; the notice gives
         // the user the one thing they need to fix: the MAC address, confirmed
@@ -234,7 +228,7 @@ public sealed class MainViewModel : ObservableObject
     public string CinemaCategoriesToolTip => CanOpenCinemaCategories ? $"Browse {CurrentSection} categories" : "Choose Live TV, Movies or Series before opening Categories";
     public Category? SelectedCinemaCategory
     {
-        get => CurrentPage switch { DashboardViewModel d => d.SelectedCinemaCategory, LiveTvViewModel live => live.SelectedCategory, CatalogViewModel catalog => catalog.SelectedCategory, _ => null };
+        get => CurrentPage switch { DashboardViewModel dashboard => dashboard.SelectedCinemaCategory, LiveTvViewModel live => live.SelectedCategory, CatalogViewModel catalog => catalog.SelectedCategory, _ => null };
         set
         {
             if (CurrentPage is DashboardViewModel dash) dash.SelectedCinemaCategory = value;
@@ -923,9 +917,9 @@ public sealed class MainViewModel : ObservableObject
         var source = await _playbackResolver.ResolveAsync(_activeProvider, item) ?? throw new InvalidOperationException(item.Kind == MediaKind.Series ? "The provider did not return an episode for this series." : "The provider did not return a playable stream.");
         var playbackSettings = await _settingsStore.LoadAsync();
         await _player.SelectAsync(playbackSettings);
-        var loadingPage = new PlaybackViewModel(item, _player, playbackSettings, _settingsStore, null, null, _resume, await BuildContinuationAsync(_activeProvider, item), _downloads);
-        Navigate(loadingPage);
-        await loadingPage.StartAsync(source);
+        var playbackPage = new PlaybackViewModel(item, _player, playbackSettings, _settingsStore, null, null, _resume, await BuildContinuationAsync(_activeProvider, item), _downloads);
+        Navigate(playbackPage);
+        await playbackPage.StartAsync(source);
     }
 
     private async Task<PlaybackContinuation?> BuildContinuationAsync(ProviderProfile provider, MediaItem item)
@@ -960,15 +954,15 @@ public sealed class MainViewModel : ObservableObject
             throw new InvalidOperationException("The provider did not return a playable Live TV stream.");
         var playbackSettings = await _settingsStore.LoadAsync();
         await _player.SelectAsync(playbackSettings);
-        var loadingPage = new PlaybackViewModel(item, _player, playbackSettings, _settingsStore,
+        var playbackPage = new PlaybackViewModel(item, _player, playbackSettings, _settingsStore,
             channels, channel => _playbackResolver.ResolveAsync(provider, channel), null, null, null);
         // The Live TV page leaves here and consumes its hand-off flag, so the player keeps playing.
         if (CurrentPage is LiveTvViewModel liveTv) await liveTv.OnViewUnloadedAsync();
-        Navigate(loadingPage);
+        Navigate(playbackPage);
         // Reusing the preview only works while the engine is still playing; otherwise the stream
         // is started fresh.
-        if (reusePreview && _player.IsPlaying) await loadingPage.AdoptActivePlaybackAsync(source);
-        else await loadingPage.StartAsync(source);
+        if (reusePreview && _player.IsPlaying) await playbackPage.AdoptActivePlaybackAsync(source);
+        else await playbackPage.StartAsync(source);
     }
 
     private void ShowDashboard(bool remember = true)
@@ -1117,7 +1111,7 @@ public sealed class MainViewModel : ObservableObject
         await DeactivateCurrentPlaybackAsync();
         CurrentPage = page;
         if (page is LiveTvViewModel live) live.OnViewLoaded();
-        else if (page is CatalogViewModel c) c.OnViewLoaded();
+        else if (page is CatalogViewModel catalog) catalog.OnViewLoaded();
         RaiseNavigationState();
     }
 

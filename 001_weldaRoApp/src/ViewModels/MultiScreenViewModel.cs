@@ -506,7 +506,7 @@ public sealed class MultiScreenViewModel : ObservableObject, IAsyncDisposable
         var pane = SelectedPane;
         var channel = SelectedChannel;
         // Replacing a channel in a pane that already has one does not add a
-        // stream, so only a pane that is new to the layout is limit-checked.
+        // stream, so only an empty pane is limit-checked.
         if (_streamLimit is { } limit && !pane.HasChannel && ActiveStreamCount >= limit)
         {
             Status = limit == 1

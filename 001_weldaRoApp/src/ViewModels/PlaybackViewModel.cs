@@ -282,11 +282,11 @@ public sealed class PlaybackViewModel : ObservableObject
             Status = "Opening - " + source.Description;
             // The channel kind picks live mode and a shorter 8 second start wait, against 12
             // seconds for on-demand titles.
-            var starting = Item.Kind == MediaKind.Live;
+            var isLive = Item.Kind == MediaKind.Live;
             _resumeApplied = false;
             _reconnectAttempt = 0;
-            var playing = await StartAndWaitAsync(source.Uri, starting,
-                TimeSpan.FromSeconds(starting ? 8 : 12));
+            var playing = await StartAndWaitAsync(source.Uri, isLive,
+                TimeSpan.FromSeconds(isLive ? 8 : 12));
             if (playing)
             {
                 await ApplyResumeAsync();
@@ -699,10 +699,10 @@ public sealed class PlaybackViewModel : ObservableObject
                 : 0;
             // This is the buffered span ahead of the play position, never negative. For example,
             // progress 0.3 with 0.5 buffered gives 0.2, and the remaining column gets 0.5.
-            var unbufferedLength = Math.Max(0, buffered - Progress);
+            var bufferedAhead = Math.Max(0, buffered - Progress);
             PlayedColumn = new GridLength(Progress, GridUnitType.Star);
-            BufferedColumn = new GridLength(unbufferedLength, GridUnitType.Star);
-            UnbufferedColumn = new GridLength(Math.Max(0, 1 - Progress - unbufferedLength), GridUnitType.Star);
+            BufferedColumn = new GridLength(bufferedAhead, GridUnitType.Star);
+            UnbufferedColumn = new GridLength(Math.Max(0, 1 - Progress - bufferedAhead), GridUnitType.Star);
             // This catches on-demand streams whose track list stayed empty after the initial load.
             if (IsOnDemand && _settings.MediaPlayer != MediaPlayerKind.External
                 && _player.IsPlaying && AudioTracks.Count == 0 && !_loadingTracks)

@@ -58,11 +58,11 @@ public sealed partial class ProviderSetupViewModel : ObservableObject
         _epgUrl = editing.EpgUrl ?? string.Empty;
         _userAgent = editing.UserAgent ?? string.Empty;
         // The signature is restored with the rest, so saving without retyping it keeps the stored one.
-        if (editingCredentials is { } c)
+        if (editingCredentials is { } credentials)
         {
-            _username = c.Username ?? string.Empty; _password = c.Password ?? string.Empty; _portalMac = c.PortalMac ?? string.Empty;
-            _serial = c.SerialNumber ?? string.Empty; _deviceId = c.DeviceId ?? string.Empty; _deviceId2 = c.DeviceId2 ?? string.Empty;
-            _signature = c.Signature ?? string.Empty;
+            _username = credentials.Username ?? string.Empty; _password = credentials.Password ?? string.Empty; _portalMac = credentials.PortalMac ?? string.Empty;
+            _serial = credentials.SerialNumber ?? string.Empty; _deviceId = credentials.DeviceId ?? string.Empty; _deviceId2 = credentials.DeviceId2 ?? string.Empty;
+            _signature = credentials.Signature ?? string.Empty;
         }
         _status = $"Editing {editing.Name}. Saving re-authenticates and reloads its catalog.";
     }

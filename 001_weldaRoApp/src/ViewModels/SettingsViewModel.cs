@@ -119,9 +119,9 @@ public sealed class SettingsViewModel : ObservableObject
                     Get("Accent", Brushes.Cyan), Get("AccentGradient", Brushes.Cyan),
                     Get("TextPrimary", Brushes.White)));
             }
-            catch (Exception catalogEx) when (catalogEx is IOException or System.Windows.Markup.XamlParseException or UriFormatException)
+            catch (Exception ex) when (ex is IOException or System.Windows.Markup.XamlParseException or UriFormatException)
             {
-                // A damaged theme is skipped; the rest of the catalogue still opens
+                // A damaged theme is skipped; the other themes are still listed
             }
         }
         return choices;
@@ -217,11 +217,11 @@ public sealed class SettingsViewModel : ObservableObject
     {
         get
         {
-            PosterGridMetrics m = PosterGridMetrics.For(PosterGrid);
+            PosterGridMetrics metrics = PosterGridMetrics.For(PosterGrid);
             // A rough figure for one poster bitmap, so the cost of the mode is visible.
-            double megabytes = m.EstimatedBitmapBytes(600) / 1024d / 1024d;
-            string decode = m.DecodesToFit ? $"decoded to {m.DecodeWidth} px" : "decoded at full size";
-            return $"{m.TileWidth:0}×{m.PosterHeight:0} tiles, {decode} · about {megabytes:0.00} MB of memory per poster.";
+            double megabytes = metrics.EstimatedBitmapBytes(600) / 1024d / 1024d;
+            string decode = metrics.DecodesToFit ? $"decoded to {metrics.DecodeWidth} px" : "decoded at full size";
+            return $"{metrics.TileWidth:0}×{metrics.PosterHeight:0} tiles, {decode} · about {megabytes:0.00} MB of memory per poster.";
         }
     }
     public MultiScreenMode MultiScreenMode { get => _settings.MultiScreenMode; set { _settings = _settings with { MultiScreenMode = value }; Raise(); Raise(nameof(MultiScreenModeSummary)); } }
@@ -263,10 +263,6 @@ public sealed class SettingsViewModel : ObservableObject
     /// </summary>
     public bool ShowAutoReload => M3uSource is M3uSource.Database or M3uSource.LiveCache;
 
-    /// <summary>
-    /// The auto reload days as seven checkboxes rather than a bitmask anyone should type in.
-    /// Every day is on by default.
-    /// </summary>
     private bool GetDay(ReloadDays day) => _settings.AutoReloadDays.HasFlag(day);
 
     private void SetDay(ReloadDays day, bool selected, [System.Runtime.CompilerServices.CallerMemberName] string? property = null)
@@ -280,6 +276,10 @@ public sealed class SettingsViewModel : ObservableObject
         Raise(nameof(AutoReloadEveryDay));
     }
 
+    /// <summary>
+    /// The auto reload days as seven checkboxes rather than a bitmask anyone should type in.
+    /// Every day is on by default.
+    /// </summary>
     public bool AutoReloadMondayOn { get => GetDay(ReloadDays.Monday); set => SetDay(ReloadDays.Monday, value); }
     public bool AutoReloadTuesdayOn { get => GetDay(ReloadDays.Tuesday); set => SetDay(ReloadDays.Tuesday, value); }
     public bool AutoReloadWednesdayOn { get => GetDay(ReloadDays.Wednesday); set => SetDay(ReloadDays.Wednesday, value); }
